@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace WelriLix.Views;
+
+public partial class UtilitiesView : UserControl
+{
+    /// <summary>
+    /// Only loads the XAML; this view has no code-behind logic.
+    /// </summary>
+    public UtilitiesView()
+    {
+        InitializeComponent();
+    }
+}
