@@ -725,9 +725,18 @@ namespace WelriLix.Data
             {
                 try
                 {
-                    // Column adds run first and need their tables to exist already. SQLite refuses
-                    // ADD COLUMN with NOT NULL unless a non-null default is given, which is why
-                    // every NOT NULL column above carries one. Existing rows receive that default.
+                    // IF NOT EXISTS makes these no-ops when the table or index is already there.
+                    // They run first, so a table added over time exists before its column adds.
+                    // An existing table keeps its shape, so new columns for it must still go
+                    // through the ALTER list.
+                    foreach (var sql in tableDefinitions)
+                    {
+                        db.Database.ExecuteSqlRaw(sql);
+                    }
+
+                    // SQLite refuses ADD COLUMN with NOT NULL unless a non-null default is given,
+                    // which is why every NOT NULL column above carries one. Existing rows receive
+                    // that default.
                     foreach (var sql in columnChanges)
                     {
                         // The filter matches the message text only. Any other SqliteException,
@@ -740,14 +749,6 @@ namespace WelriLix.Data
                         {
                             // Already applied — expected after the first run.
                         }
-                    }
-
-                    // IF NOT EXISTS makes these no-ops when the table or index is already there.
-                    // An existing table keeps its shape, so new columns for it must still go
-                    // through the ALTER list.
-                    foreach (var sql in tableDefinitions)
-                    {
-                        db.Database.ExecuteSqlRaw(sql);
                     }
 
                     tx.Commit();

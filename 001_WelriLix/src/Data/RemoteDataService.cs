@@ -255,12 +255,21 @@ namespace WelriLix.Data
             => Post<RegistrationEntity>(
                 $"api/register?eventId={eventId}&driverId={driverId}&classId={classId}&dialIn={dialIn.ToString(CultureInfo.InvariantCulture)}");
 
-        /// <summary>Registers the entries one at a time.</summary>
+        /// <summary>
+        /// Registers the entries one at a time, skipping drivers already in the class, and returns
+        /// how many were added (as the master does).
+        /// </summary>
         public int RegisterMany(int eventId, int classId, IReadOnlyList<(int driverId, decimal dialIn)> entries)
         {
+            var already = GetRegistrations(eventId).Where(r => r.ClassId == classId).Select(r => r.DriverId).ToHashSet();
+            int added = 0;
             foreach (var (driverId, dialIn) in entries)
+            {
+                if (!already.Add(driverId)) continue;
                 Register(eventId, driverId, classId, dialIn);
-            return entries.Count;
+                added++;
+            }
+            return added;
         }
 
         public void Unregister(int registrationId) => PostVoid($"api/unregister?registrationId={registrationId}");
@@ -425,21 +434,23 @@ namespace WelriLix.Data
         public void ClearStagingSlot(int slotId) => PostVoid("api/staging/clear?slotId=" + slotId);
 
         /// <summary>
-        /// Replaces the event's whole queue. It first clears the current rows, one wire call per
-        /// row, then inserts the replacements in order.
+        /// Replaces the event's whole queue, one wire call per row: the current rows are reused in
+        /// order for the replacements, new rows are added past them, and leftover rows are cleared.
         /// </summary>
         public void ReplaceStagingQueue(int eventId, IReadOnlyList<StagingSlotEntity> slots)
         {
-            foreach (var old in GetStagingQueue(eventId))
-                ClearStagingSlot(old.Id);
+            var existing = GetStagingQueue(eventId);
 
             int slotNumber = 1;
             foreach (var slot in slots)
             {
+                slot.Id = slotNumber <= existing.Count ? existing[slotNumber - 1].Id : 0;
                 slot.EventId = eventId;
                 slot.SlotNumber = slotNumber++;
                 UpdateStagingSlot(slot);
             }
+            foreach (var old in existing.Skip(slots.Count))
+                ClearStagingSlot(old.Id);
         }
 
         // ── Elimination brackets ────────────────────────────────────────────

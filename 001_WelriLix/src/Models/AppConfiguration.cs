@@ -75,7 +75,7 @@ namespace WelriLix.Models
         // --- Scoreboard output ---
         public string ScoreboardOutFilePath { get; set; } = string.Empty;
         public string ScoreboardOutFileFormat { get; set; } = "Xml"; // "Xml" | "Json" | "PlainText"
-        public bool ScoreboardOutWelriTraEnabled { get; set; } = true;
+        public bool ScoreboardOutRaVisionEnabled { get; set; } = true;
         public bool ScoreboardShowRT { get; set; } = true;
         public bool ScoreboardShowDialIns { get; set; } = true;
         public bool ScoreboardShowSpeed { get; set; } = true;

@@ -298,7 +298,7 @@ public class ImportExportService
         var driverByName = _db.GetDrivers().GroupBy(d => d.Name, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
         var classByName  = _db.GetClasses().GroupBy(c => c.Name, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First().Id, StringComparer.OrdinalIgnoreCase);
         // Only accepted runs count as already stored.
-        var seen = new HashSet<string>(_db.GetResults(ev.Id, acceptedOnly: true).Select(Signature));
+        var seen = new HashSet<string>(_db.GetResults(ev.Id).Where(r => r.IsAccepted).Select(Signature));
 
         // Groups keep the order in which each Pair value first appears in the file.
         var groups = new List<List<string[]>>();
@@ -442,7 +442,7 @@ public class ImportExportService
 
         // Runs already stored for this event are skipped — DAT logs repeat
         // every prior run each day, so re-running an import is harmless.
-        var seen = new HashSet<string>(_db.GetResults(ev.Id, acceptedOnly: true).Select(Signature));
+        var seen = new HashSet<string>(_db.GetResults(ev.Id).Where(r => r.IsAccepted).Select(Signature));
 
         // Cars are rows — tolerate \r\n or \r line endings. A round's rows are
         // consecutive with the same stamp and class, and pair together as Left / Right.

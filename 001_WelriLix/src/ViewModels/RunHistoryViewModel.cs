@@ -208,11 +208,11 @@ public class RunHistoryViewModel : ViewModelBase
 
             var rows = _database.GetRunHistory(
                 eventId: _selectedEvent?.Id,
-                fromUtc: fromUtc,
-                toUtc: toUtc,
+                from: fromUtc,
+                to: toUtc,
                 mode: _selectedMode == AllModes ? null : _selectedMode,
-                classEntityId: _selectedClass?.Id,
-                driverSearch: string.IsNullOrWhiteSpace(_driverSearch) ? null : _driverSearch);
+                classId: _selectedClass?.Id,
+                driverNameSubstring: string.IsNullOrWhiteSpace(_driverSearch) ? null : _driverSearch);
 
             // Runs is cleared only after the query returns, so a failed query leaves the previous
             // rows and count on screen.

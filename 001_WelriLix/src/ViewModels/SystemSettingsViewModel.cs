@@ -1153,7 +1153,7 @@ public class SystemSettingsViewModel : ViewModelBase
     {
         DqReasons.Clear();
         if (Main?.DataService == null) return;
-        foreach (var reason in Main.DataService.GetDqReasons(includeInactive: false))
+        foreach (var reason in Main.DataService.GetDqReasons(activeOnly: true))
             DqReasons.Add(reason);
     }
 
@@ -1211,7 +1211,7 @@ public class SystemSettingsViewModel : ViewModelBase
         Users.Clear();
         Roles.Clear();
         if (Main?.DataService == null) return;
-        foreach (var u in Main.DataService.GetUsers(includeInactive: false)) Users.Add(u);
+        foreach (var u in Main.DataService.GetUsers(activeOnly: true)) Users.Add(u);
         foreach (var r in Main.DataService.GetRoles()) Roles.Add(r);
         RebuildRolePermissionItems();
     }

@@ -25,7 +25,7 @@ public partial class DqReasonDialog : Window
 
     private void LoadReasons()
     {
-        var reasons = _db.GetDqReasons(onlyActive: true);
+        var reasons = _db.GetDqReasons(activeOnly: true);
         ReasonCombo.ItemsSource = reasons;
         // The first reason is preselected. With no active reasons nothing is selected, and OK
         // keeps the dialog open.

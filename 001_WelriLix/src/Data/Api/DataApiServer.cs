@@ -5,7 +5,6 @@ using System.Net;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
-using WelriLix.Data.Entities;
 using WelriLix.Models;
 
 namespace WelriLix.Data.Api

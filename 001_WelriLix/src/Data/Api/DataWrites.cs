@@ -1074,6 +1074,7 @@ public static class DataWrites
         existing.Copies = printer.Copies;
         existing.CutPaper = printer.CutPaper;
         existing.Baud = printer.Baud;
+        existing.PrintOnEveryRun = printer.PrintOnEveryRun;
         db.SaveChanges();
     }
 

@@ -1,0 +1,77 @@
+using Microsoft.EntityFrameworkCore;
+
+namespace WelriLix.Data
+{
+    /// <summary>
+    /// The EF Core context over the event database (<c>racd.db</c>, SQLite). Table names follow the
+    /// DbSet names, which the schema patch in <see cref="DatabaseService"/> writes raw SQL against.
+    /// </summary>
+    public class RacdDbContext : DbContext
+    {
+        private readonly string _dbPath;
+
+        public RacdDbContext(string dbPath) => _dbPath = dbPath;
+
+        /// <summary>Stamped into the audit rows this context writes.</summary>
+        public string? CurrentUser { get; set; }
+
+        public DbSet<EventEntity> Events => Set<EventEntity>();
+        public DbSet<ClassEntity> Classes => Set<ClassEntity>();
+        public DbSet<DriverEntity> Drivers => Set<DriverEntity>();
+        public DbSet<RegistrationEntity> Registrations => Set<RegistrationEntity>();
+        public DbSet<PreRegistrationEntity> PreRegistrations => Set<PreRegistrationEntity>();
+        public DbSet<ResultEntity> Results => Set<ResultEntity>();
+        public DbSet<DqReasonEntity> DqReasons => Set<DqReasonEntity>();
+        public DbSet<StagingSlotEntity> StagingSlots => Set<StagingSlotEntity>();
+        public DbSet<RoleEntity> Roles => Set<RoleEntity>();
+        public DbSet<RolePermissionEntity> RolePermissions => Set<RolePermissionEntity>();
+        public DbSet<UserEntity> Users => Set<UserEntity>();
+        public DbSet<PrinterEntity> Printers => Set<PrinterEntity>();
+        public DbSet<ConfigEntry> Config => Set<ConfigEntry>();
+        public DbSet<AuditEntry> AuditLog => Set<AuditEntry>();
+        public DbSet<BracketEntity> Brackets => Set<BracketEntity>();
+        public DbSet<BracketPairingEntity> BracketPairings => Set<BracketPairingEntity>();
+
+        protected override void OnConfiguring(DbContextOptionsBuilder options)
+            => options.UseSqlite($"Data Source={_dbPath}");
+
+        protected override void ConfigureConventions(ModelConfigurationBuilder builder)
+        {
+            // SQLite has no decimal type; stored as REAL so times compare and aggregate in SQL.
+            builder.Properties<decimal>().HaveConversion<double>();
+        }
+
+        protected override void OnModelCreating(ModelBuilder b)
+        {
+            b.Entity<EventEntity>().ToTable("Events");
+            b.Entity<ClassEntity>().ToTable("Classes").HasQueryFilter(c => !c.IsDeleted);
+            b.Entity<DriverEntity>().ToTable("Drivers");
+            b.Entity<RegistrationEntity>().ToTable("Registrations");
+            b.Entity<PreRegistrationEntity>().ToTable("PreRegistrations")
+                .HasIndex(p => p.CloudRegistrationId).IsUnique();
+            b.Entity<ResultEntity>().ToTable("Results");
+            b.Entity<DqReasonEntity>().ToTable("DqReasons");
+            b.Entity<StagingSlotEntity>().ToTable("StagingSlots");
+            b.Entity<RoleEntity>().ToTable("Roles")
+                .HasMany(r => r.Permissions).WithOne().HasForeignKey(p => p.RoleId);
+            b.Entity<RolePermissionEntity>().ToTable("RolePermissions");
+            b.Entity<UserEntity>().ToTable("Users");
+            b.Entity<PrinterEntity>().ToTable("Printers");
+            b.Entity<ConfigEntry>().ToTable("Config");
+            b.Entity<AuditEntry>().ToTable("AuditLog");
+            b.Entity<BracketEntity>().ToTable("Brackets")
+                .HasMany(x => x.Pairings).WithOne().HasForeignKey(p => p.BracketId);
+            b.Entity<BracketPairingEntity>().ToTable("BracketPairings");
+        }
+    }
+
+    /// <summary>Opens a new <see cref="RacdDbContext"/> on one database file per call.</summary>
+    public class RacdDbContextFactory
+    {
+        private readonly string _dbPath;
+
+        public RacdDbContextFactory(string dbPath) => _dbPath = dbPath;
+
+        public RacdDbContext Create() => new(_dbPath);
+    }
+}
