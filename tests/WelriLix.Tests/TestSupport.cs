@@ -58,3 +58,28 @@ public sealed class LoopbackHttpHost : IDisposable
 
     public void Dispose() => _listener.Close();
 }
+
+/// <summary>A stand-in from stubs/ run as its own process (built with the tests) until disposed.</summary>
+public sealed class StubProcess : IDisposable
+{
+    private readonly System.Diagnostics.Process _process;
+
+    public StubProcess(string name, params string[] args)
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "WelriLix.sln"))) dir = dir.Parent!;
+        var config = AppContext.BaseDirectory.Contains("/Release/") ? "Release" : "Debug";
+        var dll = Path.Combine(dir.FullName, "stubs", name, "bin", config, "net10.0", name + ".dll");
+        var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+        psi.ArgumentList.Add(dll);
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        _process = System.Diagnostics.Process.Start(psi)!;
+        _process.StandardOutput.ReadLine(); // the stand-in prints one line once it listens
+    }
+
+    public void Dispose()
+    {
+        try { _process.Kill(true); } catch (InvalidOperationException) { }
+        _process.Dispose();
+    }
+}

@@ -199,8 +199,8 @@ namespace WelriLix.Models
             // MaxTrackRaceLength.
             if (TrackRaceLength is < MinTrackRaceLength or > MaxTrackRaceLength)
                 errors.Add($"Track race length must be between {MinTrackRaceLength} and {MaxTrackRaceLength} feet (got {TrackRaceLength})");
-            if (TimerModel is not ("P2700" or "P2750" or "P2751" or "P2752"))
-                errors.Add($"Timer model must be P2700, P2750, P2751, or P2752 (got '{TimerModel}')");
+            if (TimerModel is not ("P2700" or "P2750" or "P2751" or "P2752" or "P2900XLP"))
+                errors.Add($"Timer model must be P2700, P2750, P2751, P2752, or P2900XLP (got '{TimerModel}')");
             if (TransportKind is not ("Serial" or "TcpEthernet" or "TcpDual"))
                 errors.Add($"Transport kind must be Serial, TcpEthernet, or TcpDual (got '{TransportKind}')");
             if (ScoreboardType is not ("VelbeTia" or "Accutime"))
@@ -375,7 +375,7 @@ namespace WelriLix.Models
                 fixes.Add($"TrackRaceLength was {TrackRaceLength}, reset to {MaxTrackRaceLength}");
                 TrackRaceLength = MaxTrackRaceLength;
             }
-            if (TimerModel is not ("P2700" or "P2750" or "P2751" or "P2752"))
+            if (TimerModel is not ("P2700" or "P2750" or "P2751" or "P2752" or "P2900XLP"))
             {
                 fixes.Add($"TimerModel was '{TimerModel}', reset to P2750");
                 TimerModel = "P2750";

@@ -1,4 +1,3 @@
-using VelbeTia.Timing;
 
 namespace WelriLix.Services;
 

@@ -189,6 +189,30 @@ public partial class SerialPortService : ITimingTransport, IDisposable
 
     public static string[] GetAvailablePorts() => SerialPort.GetPortNames();
 
+    private void OnSerialDataReceived(object sender, SerialDataReceivedEventArgs e)
+    {
+        try
+        {
+            var port = _port;
+            if (port == null || !port.IsOpen) return;
+            var chunk = new byte[port.BytesToRead];
+            if (chunk.Length == 0) return;
+            int n = port.Read(chunk, 0, chunk.Length);
+            if (n < chunk.Length) Array.Resize(ref chunk, n);
+            RawDataReceived?.Invoke(chunk);
+            lock (_lock)
+            {
+                _buffer.AddRange(chunk);
+                ProcessBuffer();
+            }
+        }
+        catch (Exception ex)
+        {
+            AppLogger.Warning("SerialPort", $"Read failed on {_currentPortName}", ex);
+            Error?.Invoke("Read error: " + ex.Message);
+        }
+    }
+
     private void ProcessBuffer()
     {
         while (true)

@@ -284,6 +284,7 @@ public class TcpServerService : IDisposable {
         string GetP(string n) { int i = names.IndexOf(n); return i >= 0 ? values[i] : string.Empty; }
 
         StagingQueue queue = new();
+        for (int i = 0; i < 5; i++) queue.Slots.Add(new StagingEntry());
         for (int i = 1; i <= 5; i++) {
             string lClass = GetP($"class{i}L");
             if (!string.IsNullOrEmpty(lClass)) {

@@ -5,7 +5,6 @@ using WelriLix.Data;
 using WelriLix.Helpers;
 using WelriLix.Models;
 using WelriLix.Services;
-using VelbeTia.Scoreboard.Contracts;
 
 namespace WelriLix.ViewModels
 {

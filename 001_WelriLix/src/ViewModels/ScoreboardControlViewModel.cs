@@ -1,11 +1,7 @@
 using System.Windows.Input;
 using WelriLix.Helpers;
 using WelriLix.Models;
-using WelriLix.Models.Competition;
-using WelriLix.Models.Licensing;
-using WelriLix.Models.Scoreboard;
 using WelriLix.Services;
-using WelriLix.Services.RaceControl;
 
 namespace WelriLix.ViewModels
 {

@@ -14,7 +14,7 @@ namespace WelriLix.Services.Protocols
 
         public override PacketType ClassifyPacket(byte[] data)
         {
-            return ProtocolCommon.ClassifyPacketBase(data, isP2750: true);
+            return ProtocolCommon.ClassifyPacketBase(data, includeWireless: true);
         }
 
         public byte[] BuildAlignmentModeCommand(int mode)

@@ -88,7 +88,7 @@ internal static class ProtocolCommon
         if (prefix == PrefixF4)
         {
             // With includeWireless off, 'W' and 'A' fall through to Unknown. A 'W' frame longer
-            // than six bytes counts as a keepalive.
+            // than six bytes carries the RF levels; a shorter one is a keepalive.
             return (char)cmd switch
             {
                 CmdAck => PacketType.Ack,
@@ -98,7 +98,7 @@ internal static class ProtocolCommon
                 CmdVersion => PacketType.VersionResponse,
                 CmdPcInquiry => PacketType.PcInquiry,
                 (char)'8' => PacketType.AlignError,
-                CmdRfStatus when includeWireless => data.Length > 6 ? PacketType.RfStatusKeepalive : PacketType.RfStatus,
+                CmdRfStatus when includeWireless => data.Length > 6 ? PacketType.RfStatus : PacketType.RfStatusKeepalive,
                 CmdTreeAck when includeWireless => PacketType.Alignment,
                 _ => PacketType.Unknown
             };
