@@ -118,6 +118,8 @@ namespace WelriLix.Data
         public int? QualifyingRankOverride { get; set; }
         public string QualifyingRankNote { get; set; } = string.Empty;
         public int? PreRegistrationId { get; set; }
+        public bool IsActive { get; set; } = true;
+        public bool IsCheckedIn { get; set; }
     }
 
     /// <summary>An entry submitted online, held here until it is promoted to a registration or rejected.</summary>

@@ -105,8 +105,8 @@ public class CloudPublisher : IDisposable
         var registration = new ContractInstallationRegistration(
             TrackName: trackName,
             AppVersion: appVersion,
-            MachineId: _settings.MachineId,
-            DisciplineType: "drag");
+            MachineIdentifier: _settings.MachineId,
+            Discipline: "drag");
 
         try
         {
@@ -294,21 +294,21 @@ public class CloudPublisher : IDisposable
             measurements.Add(new ContractMeasurementDto("margin", null, Text: r.Margin));
 
         return new ContractResultDto(
-            LocalId:            r.Id,
-            DisciplineType:     "drag",
+            ClientResultId:     r.Id,
+            Discipline:         "drag",
             EventName:          r.Event?.Name ?? string.Empty,
             ClassName:          r.ClassName ?? string.Empty,
-            Mode:               r.Mode ?? string.Empty,
-            DriverName:         r.DriverName ?? string.Empty,
-            RunTimestamp:       r.Timestamp,
-            CarNumber:          string.IsNullOrWhiteSpace(r.CarNumber) ? null : r.CarNumber,
+            SessionName:        r.Mode ?? string.Empty,
+            CompetitorName:     r.DriverName ?? string.Empty,
+            Timestamp:          r.Timestamp,
+            CompetitorNumber:   string.IsNullOrWhiteSpace(r.CarNumber) ? null : r.CarNumber,
             Lane:               string.IsNullOrWhiteSpace(r.Lane) ? null : r.Lane,
-            PairedResultLocalId: r.PairedResultId is { } p ? (long)p : null,
-            RoundNumber:        r.RoundNumber,
+            OpponentClientResultId: r.PairedResultId is { } p ? (long)p : null,
+            Round:              r.RoundNumber,
             RoundLabel:         null,
-            BracketSlot:        null,
-            Duration:           r.ET,
-            DurationUnit:       "s",
+            Position:           null,
+            PrimaryValue:       r.ET,
+            PrimaryUnit:        "s",
             Outcome:            NormalizeOutcome(r.WinLoss),
             Flags:              flags,
             Measurements:       measurements);

@@ -203,20 +203,19 @@ namespace WelriLix.Services
             return new EventPublishDto(
                 ClientEventId: clientId,
                 Name:          ev.Name.Trim(),
-                StartDate:     DateOnly.FromDateTime(ev.StartDate),
-                EndDate:       ev.EndDate is { } end ? DateOnly.FromDateTime(end) : null,
-                Venue:         string.IsNullOrWhiteSpace(ev.Venue) ? null : ev.Venue.Trim(),
-                Sanctioning:   null,
-                Notes:         string.IsNullOrWhiteSpace(ev.Notes) ? null : ev.Notes.Trim(),
+                StartsOn:      DateOnly.FromDateTime(ev.StartDate),
+                EndsOn:        ev.EndDate is { } end ? DateOnly.FromDateTime(end) : null,
+                Location:      string.IsNullOrWhiteSpace(ev.Venue) ? null : ev.Venue.Trim(),
+                Description:   string.IsNullOrWhiteSpace(ev.Notes) ? null : ev.Notes.Trim(),
 
                 AllowOnlineRegistration: ev.AllowOnlineRegistration,
                 RegistrationOpensAt:     ToUtc(ev.RegistrationOpensAt),
                 RegistrationClosesAt:    ToUtc(ev.RegistrationClosesAt),
                 EntryLimit:              ev.EntryLimit,
                 Classes:                 evClasses,
-                ExtraFields:             ParseFields(ev.RegistrationFieldsJson),
+                Fields:                  ParseFields(ev.RegistrationFieldsJson),
                 ShowEntryList:           ev.ShowEntryList,
-                IsArchived:              ev.IsArchived);
+                IsCancelled:             ev.IsArchived);
         }
 
         /// <summary>

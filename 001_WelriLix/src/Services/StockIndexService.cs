@@ -15,7 +15,7 @@ public static class StockIndexService {
     public static bool TryGetIndex(string className, int raceLengthFeet, Sanction sanction, out decimal index) {
         index = 0m;
         if (string.IsNullOrWhiteSpace(className)) return false;
-        if (!StockIndexTable.TryGet(className, out StockIndexEntry? entry)) return false;
+        if (!StockIndexTable.TryGet(className, out StockIndexEntry entry)) return false;
 
         index = (raceLengthFeet, sanction) switch {
             (1320, Sanction.Nhra) => entry.OneQuarterNhra,

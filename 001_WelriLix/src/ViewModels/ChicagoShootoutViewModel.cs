@@ -786,24 +786,4 @@ namespace WelriLix.ViewModels
         private static bool NameEq(string? a, string? b)
             => string.Equals(a?.Trim(), b?.Trim(), StringComparison.OrdinalIgnoreCase);
     }
-
-    /// <summary>Row for the standings grid — wins + dial gap, never a time.</summary>
-    public class ChicagoStandingRow
-    {
-        public int Rank { get; init; }
-        public string Name { get; init; } = string.Empty;
-        public string CarNumber { get; init; } = string.Empty;
-        public int Wins { get; init; }
-        public int RoundsRun { get; init; }
-        public decimal? BestDialGap { get; init; }
-        public bool Finalist { get; init; }
-        public bool IsChicagoFinalist { get; init; }
-        public bool IsChampion { get; init; }
-
-        /// <summary>Best dial gap formatted to four places, or an em-dash when none yet.</summary>
-        public string BestDialGapDisplay => BestDialGap is { } g ? g.ToString("F4") : "—";
-
-        /// <summary>True for a finalist.</summary>
-        public bool IsLive => Finalist;
-    }
 }

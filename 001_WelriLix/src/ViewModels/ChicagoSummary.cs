@@ -45,5 +45,11 @@ namespace WelriLix.ViewModels
         /// champion marker, and a row with neither shows an empty string.
         /// </summary>
         public string Marker => IsChampion ? "★ CHAMPION" : (Finalist ? "● FINALIST" : string.Empty);
+
+        /// <summary>Best dial gap formatted to four places, or an em-dash when none yet.</summary>
+        public string BestDialGapDisplay => BestDialGap is { } g ? g.ToString("F4") : "—";
+
+        /// <summary>True for a finalist.</summary>
+        public bool IsLive => Finalist;
     }
 }

@@ -459,7 +459,7 @@ namespace WelriLix.ViewModels
         private static int FindRaceLengthIndex(int feet)
         {
             for (int i = 0; i < RaceClass.RaceLengthOptions.Length; i++)
-                if (RaceClass.RaceLengthOptions[i].Feet == feet) return i;
+                if (RaceClass.RaceLengthOptions[i].Value == feet) return i;
             // Unknown lengths map to index 0, so saving the class without touching this field
             // stores the first option's length.
             return 0;
@@ -588,7 +588,7 @@ namespace WelriLix.ViewModels
                 AutostartSTG = stgClean,
                 AutostartGO = goClean,
                 AutostartOUT = outClean,
-                RaceLength = RaceClass.RaceLengthOptions[Math.Clamp(EditRaceLengthIndex, 0, RaceClass.RaceLengthOptions.Length - 1)].Feet,
+                RaceLength = RaceClass.RaceLengthOptions[Math.Clamp(EditRaceLengthIndex, 0, RaceClass.RaceLengthOptions.Length - 1)].Value,
                 Crosstalk = EditCrosstalk,
             };
         }

@@ -378,11 +378,10 @@ public class MainViewModel : ViewModelBase, IDisposable
     private LiveEventDto BuildStagedEvent(StagingEntry slot)
         => new(
             Kind: "staged",
-            EventType: "drag",
-            TimestampUtc: DateTime.UtcNow,
+            Discipline: "drag",
+            Timestamp: DateTime.UtcNow,
             ClassName: slot.ClassName,
-            Mode: RaceControl.OperatingMode,
-            Track: null,
+            SessionName: RaceControl.OperatingMode,
             Entries: new[]
             {
                 new LiveEntryDto(slot.LeftDriver ?? string.Empty, null, "Left", slot.ClassName,
@@ -392,11 +391,10 @@ public class MainViewModel : ViewModelBase, IDisposable
                     null, null, null, null, null, false, false, null,
                     LaneMeasurements(dial: slot.RightDialIn)),
             },
-            Measurements: null,
-            Unit: null);
+            SessionMeasurements: null);
 
     /// <summary>
-    /// Positional arguments in LiveEventDto order. Track, entries, measurements and unit are null,
+    /// Positional arguments in LiveEventDto order. Session label, entries, measurements and payload are null,
     /// so a simple event carries only kind, class and mode.
     /// </summary>
     private LiveEventDto BuildSimpleEvent(string kind)
@@ -422,18 +420,16 @@ public class MainViewModel : ViewModelBase, IDisposable
         // value is null.
         return new LiveEventDto(
             Kind: "run-complete",
-            EventType: "drag",
-            TimestampUtc: DateTime.UtcNow,
+            Discipline: "drag",
+            Timestamp: DateTime.UtcNow,
             ClassName: left.ClassName ?? right.ClassName,
-            Mode: left.Mode ?? right.Mode,
-            Track: null,
+            SessionName: left.Mode ?? right.Mode,
             Entries: new[]
             {
                 new LiveEntryDto(left.DriverName, null, "Left", left.ClassName, null, left.ET, null, null, null, Won(left), false, Flags(left), LaneMeasurements(left.DialIn, left.RT, left.Speed)),
                 new LiveEntryDto(right.DriverName, null, "Right", right.ClassName, null, right.ET, null, null, null, Won(right), false, Flags(right), LaneMeasurements(right.DialIn, right.RT, right.Speed)),
             },
-            Measurements: null,
-            Unit: null);
+            SessionMeasurements: null);
     }
 
     /// <summary>

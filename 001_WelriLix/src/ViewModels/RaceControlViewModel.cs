@@ -946,7 +946,7 @@ public class RaceControlViewModel : ViewModelBase
 
 		int loaded = Staging.LoadBracketToQueue(snap,
 			className: entity.Class?.Name ?? string.Empty,
-			roundName: entity.Name);
+			bracketName: entity.Name);
 
 		// Mode and class change only when something was queued. An empty bracket leaves both as
 		// they were.

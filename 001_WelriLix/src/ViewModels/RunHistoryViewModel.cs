@@ -298,8 +298,7 @@ public class RunHistoryViewModel : ViewModelBase
                 // long as that job.
                 service.Log += msg => System.Windows.Application.Current?.Dispatcher.BeginInvoke(
                     new Func<string>(() => StatusMessage = $"Reprint: {msg}"));
-                service.PrintRun(leftRaceResult, rightRaceResult, config, printers,
-                                 centered: true, banner: banner);
+                service.PrintRun(leftRaceResult, rightRaceResult, config, printers, banner: banner);
                 System.Windows.Application.Current?.Dispatcher.BeginInvoke(
                     new Func<string>(() => StatusMessage = $"Reprinted to {targetName}"));
             }

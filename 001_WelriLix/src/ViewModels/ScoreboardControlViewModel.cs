@@ -152,7 +152,7 @@ namespace WelriLix.ViewModels
             // The settings are saved first and then pushed to the scoreboard, so the stored
             // configuration matches what was sent.
             _mainViewModel.DataService.SaveConfiguration(Config);
-            _mainViewModel.RaceControl.SendConfiguration();
+            _mainViewModel.RaceControl.SendConfiguration(Array.Empty<string>());
         }
 
         private void OnMainMenu()

@@ -104,11 +104,11 @@ namespace WelriLix.Views
         /// </summary>
         private static string DescribeBlock(LicenseStatus s) => s.State switch
         {
-            LicenseState.NoLicense    => "Enter your license key to continue.",
+            LicenseState.Missing      => "Enter your license key to continue.",
             LicenseState.Expired      => s.Message + " Enter a renewed key.",
-            LicenseState.MachineMismatch => s.Message + " Send the Machine ID above to VelbeTia.",
-            LicenseState.ProductMismatch => s.Message + " This key is for a different VelbeTia application.",
-            LicenseState.Offline      => "Licensing isn't configured in this build. Contact VelbeTia.",
+            LicenseState.WrongMachine => s.Message + " Send the Machine ID above to VelbeTia.",
+            LicenseState.WrongProduct => s.Message + " This key is for a different VelbeTia application.",
+            LicenseState.NotConfigured => "Licensing isn't configured in this build. Contact VelbeTia.",
             _                         => s.Message,
         };
     }
