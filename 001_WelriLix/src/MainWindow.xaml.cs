@@ -45,6 +45,9 @@ public partial class MainWindow : Window
                 _inputHook = null;
             }
 
+            // Lets go of the cached screen view, so the next main window can show it.
+            MainContent.Content = null;
+
             // A logout-driven close leaves the windows and the data service alone.
             if (!_vm.LogoutRequested)
             {

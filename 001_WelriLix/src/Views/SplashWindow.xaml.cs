@@ -29,7 +29,7 @@ public partial class SplashWindow : Window
         BadgeText.Text         = BrandInfo.IconLetter1 + BrandInfo.IconLetter2;
         TitleText.Text         = BrandInfo.AppName;
         SubtitleText.Text      = BrandInfo.TimingSystemName;
-        VersionText.Text       = "v" + MainViewModel.SoftwareRevision;
+        VersionText.Text       = MainViewModel.SoftwareRevision;
         CopyrightText.Text     = BrandInfo.Copyright;
 
         // The timer starts on Loaded, so the 15 seconds count from when the window appears, not
