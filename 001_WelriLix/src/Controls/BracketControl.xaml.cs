@@ -527,8 +527,9 @@ public partial class BracketControl : UserControl
 
         if (e.Data.GetDataPresent(typeof(Driver)))
         {
-            // A driver from the list is offered as Copy, a dragged slot as Move.
-            e.Effects = DragDropEffects.Copy;
+            // A driver from the list and a dragged slot are both offered as Move, the only effect
+            // the list's drag allows.
+            e.Effects = DragDropEffects.Move;
             e.Handled = true;
         }
         else if (e.Data.GetDataPresent(typeof(BracketSlot)))
