@@ -75,11 +75,59 @@ public sealed class StubProcess : IDisposable
         foreach (var a in args) psi.ArgumentList.Add(a);
         _process = System.Diagnostics.Process.Start(psi)!;
         _process.StandardOutput.ReadLine(); // the stand-in prints one line once it listens
+        _ = Task.Run(() =>
+        {
+            string? line;
+            while ((line = _process.StandardOutput.ReadLine()) != null) _lines.Add(line);
+        });
+    }
+
+    private readonly System.Collections.Concurrent.BlockingCollection<string> _lines = new();
+    private readonly List<string> _seen = new();
+
+    /// <summary>The lines the stand-in has written so far, waiting until one matches (or the time is up).</summary>
+    public List<string> WaitFor(Func<string, bool> match, int seconds = 10)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!_seen.Any(match) && _lines.TryTake(out var line, deadline - DateTime.UtcNow > TimeSpan.Zero ? deadline - DateTime.UtcNow : TimeSpan.Zero))
+            _seen.Add(line);
+        return _seen;
     }
 
     public void Dispose()
     {
         try { _process.Kill(true); } catch (InvalidOperationException) { }
         _process.Dispose();
+    }
+}
+
+/// <summary>
+/// Runs test code on one thread with a synchronization context, as the program's UI thread does:
+/// every continuation of an await started there comes back to that thread.
+/// </summary>
+public static class UiThread
+{
+    public static void Run(Func<Task> action)
+    {
+        var queue = new System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback, object?)>();
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new QueueContext(queue));
+        try
+        {
+            var task = action();
+            task.ContinueWith(_ => queue.CompleteAdding(), TaskScheduler.Default);
+            foreach (var (callback, state) in queue.GetConsumingEnumerable()) callback(state);
+            task.GetAwaiter().GetResult();
+        }
+        finally { SynchronizationContext.SetSynchronizationContext(previous); }
+    }
+
+    private sealed class QueueContext(System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback, object?)> queue) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state)
+        {
+            try { queue.Add((d, state)); }
+            catch (InvalidOperationException) { ThreadPool.QueueUserWorkItem(_ => d(state)); }
+        }
     }
 }

@@ -62,6 +62,8 @@ public class CloudPublisher : IDisposable
         _outbox.CountChanged += count => QueuedCountChanged?.Invoke(count);
         // Created disarmed. ScheduleRetry arms it for a single firing, which starts a flush.
         _retryTimer = new System.Threading.Timer(_ => _ = FlushQueueAsync(), null, Timeout.Infinite, Timeout.Infinite);
+        // A backlog from a previous session starts draining without waiting for a new result.
+        if (_outbox.Count > 0) ScheduleRetry(BaseRetryDelayMs);
     }
 
     /// <summary>Enqueues a result and (if publishing is enabled) tries to flush the queue.</summary>
@@ -163,6 +165,7 @@ public class CloudPublisher : IDisposable
             _flushInFlight = true;
         }
 
+        var drainAgain = false;
         try
         {
             var key = await EnsureRegisteredAsync();
@@ -175,7 +178,8 @@ public class CloudPublisher : IDisposable
                 return;
             }
 
-            // Items enqueued during the loop are not in this snapshot and wait for a later flush.
+            // Items enqueued during the loop are not in this snapshot; they go out in the flush
+            // scheduled at the end of this one.
             var batch = _outbox.Snapshot();
             var allOk = true;
             foreach (var item in batch)
@@ -200,6 +204,8 @@ public class CloudPublisher : IDisposable
                 // capped at 300000.
                 _currentRetryDelayMs = BaseRetryDelayMs;
                 Log?.Invoke($"Cloud: flushed {batch.Count} result(s)");
+                // A result queued while this flush ran (the second lane of a run) goes out next.
+                drainAgain = _outbox.Count > 0;
             }
             else
             {
@@ -211,6 +217,7 @@ public class CloudPublisher : IDisposable
         {
             // Cleared in finally so an exception can never leave flushing blocked for good.
             lock (_queueLock) _flushInFlight = false;
+            if (drainAgain) ScheduleRetry(0);
         }
     }
 

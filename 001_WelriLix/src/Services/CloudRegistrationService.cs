@@ -86,13 +86,14 @@ namespace WelriLix.Services
         // ─── Polling (started only while there is something to poll for) ───────
 
         /// <summary>Starts the pre-registration poll when publishing is on AND at least one local
-        /// event has live registration; stops it otherwise. Idempotent.</summary>
+        /// event has live registration or an event operation waits in the outbox (each poll
+        /// flushes it first); stops it otherwise. Idempotent.</summary>
         public void StartOrStopPolling()
         {
             if (_disposed) return;
             // HasLiveRegistrationEvents answers false when the database read fails, so a database
             // error stops polling rather than keeping it alive.
-            bool shouldRun = _settings.PublishEnabled && HasLiveRegistrationEvents();
+            bool shouldRun = _settings.PublishEnabled && (_outbox.Count > 0 || HasLiveRegistrationEvents());
             if (!shouldRun)
             {
                 // Disposing the timer stops future ticks only. A poll already in flight runs to
@@ -278,7 +279,7 @@ namespace WelriLix.Services
             {
                 // Both public callers pass queueOnFailure: true, so a missing install key always
                 // queues.
-                if (queueOnFailure) _outbox.Enqueue(op);
+                if (queueOnFailure) { _outbox.Enqueue(op); StartOrStopPolling(); }
                 return EventPublishOutcome.Queued("This install isn't registered with the cloud yet. The event is saved and will be published automatically once the connection is available.");
             }
 
@@ -299,7 +300,7 @@ namespace WelriLix.Services
             {
                 // TaskCanceledException is also what HttpClient throws when the 15 s timeout
                 // expires, so a slow cloud is queued like an unreachable one.
-                if (queueOnFailure) _outbox.Enqueue(op);
+                if (queueOnFailure) { _outbox.Enqueue(op); StartOrStopPolling(); }
                 AppLogger.Debug("CloudRegistration", "Cloud unreachable, queued event operation: " + ex.Message);
                 return EventPublishOutcome.Queued("The cloud couldn't be reached. The event is saved and will be published automatically when the connection comes back.");
             }

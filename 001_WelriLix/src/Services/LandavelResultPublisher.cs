@@ -247,7 +247,7 @@ namespace WelriLix.Services
                 landavelClassId,
                 driverGuid,
                 driverGuid == null ? result.DriverName : null,
-                null,                 // RACD doesn't have a separate co-driver field
+                string.IsNullOrWhiteSpace(result.CarNumber) ? null : result.CarNumber,
                 venueId,
                 raceTypeId,
                 result.Mode,

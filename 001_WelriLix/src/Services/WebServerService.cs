@@ -144,6 +144,14 @@ public class WebServerService : IDisposable
                 return;
             }
 
+            // The staging page's own calls are POSTs to HtmlGenerator; the data API reads
+            // drivers with GET, so the two never collide.
+            if (method == "POST" && route.TrimEnd('/').ToLowerInvariant() is "/api/stage" or "/api/drivers")
+            {
+                HandlePost(context, route, client);
+                return;
+            }
+
             if (route.StartsWith("/api/", StringComparison.OrdinalIgnoreCase))
             {
                 if (DataApi is not null)

@@ -899,10 +899,11 @@ public class EventViewModel : ViewModelBase
 
         try
         {
-            // This blocks the calling thread for up to 8 seconds. On timeout the cancel task keeps
+            // This blocks the calling thread for up to 8 seconds. The cancel runs on the thread
+            // pool, so its awaits don't need the blocked UI thread. On timeout the cancel task keeps
             // running unobserved, and the local archive or delete goes ahead either way. A fault
             // that surfaces through Wait arrives wrapped and is caught below.
-            if (!cloud.CancelEventAsync(ev).Wait(TimeSpan.FromSeconds(8)))
+            if (!Task.Run(() => cloud.CancelEventAsync(ev)).Wait(TimeSpan.FromSeconds(8)))
             {
                 AppLogger.Info("EventVm",
                     $"Cloud cancel for '{ev.Name}' is taking a while — queued for retry");

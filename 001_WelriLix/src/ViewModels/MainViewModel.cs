@@ -88,6 +88,7 @@ public class MainViewModel : ViewModelBase, IDisposable
     // Detached window management
     private readonly Dictionary<string, Window> _detachedWindows = new();
     private readonly Dictionary<string, UserControl> _viewCache = new();
+    private bool _webServerWired;
     private readonly WebServerService _webServer = new();
 
     // Navigation
@@ -1148,9 +1149,9 @@ public class MainViewModel : ViewModelBase, IDisposable
         {
             _webServer.DataApi = new DataApiServer(new RacdDbContextFactory(_localDb.DatabasePath), 8);
             // DataWrites.Changed is a static event. Dispose unsubscribes it.
-            DataWrites.Changed += OnDataWritten;
+            if (!_webServerWired) DataWrites.Changed += OnDataWritten;
         }
-        else if (_database is RemoteDataService remote)
+        else if (_database is RemoteDataService remote && !_webServerWired)
         {
             remote.Changed += OnRemoteDataChanged;
             remote.StartChangeListener();
@@ -1172,9 +1173,9 @@ public class MainViewModel : ViewModelBase, IDisposable
                     MessageBoxButton.OK, MessageBoxImage.Warning));
         }
 
-        // Each call adds another set of property-change handlers and another DataWrites
-        // subscription. LoadData's one-time guard keeps startup to a single call.
-        WireSsePublishing();
+        // Handlers are wired once; a restart (Live Timing Setup) reuses them.
+        if (!_webServerWired) WireSsePublishing();
+        _webServerWired = true;
     }
 
     public void StopWebServer()
