@@ -245,11 +245,10 @@ namespace WelriLix.ViewModels
             // The fastest qualifiers stay in the field up to the limit, minus drivers already
             // placed, and the rest are bumped. With a limit of 16, 4 placed and 20 qualified, 12
             // stay and 8 are bumped.
-            if (_fieldLimit > 0 && qualifiedSorted.Count > _fieldLimit)
+            var placedCount = placedDrivers.Count;
+            var fieldSlots = Math.Max(0, _fieldLimit - placedCount);
+            if (_fieldLimit > 0 && qualifiedSorted.Count > fieldSlots)
             {
-                var placedCount = placedDrivers.Count;
-                var fieldSlots = Math.Max(0, _fieldLimit - placedCount);
-
                 for (int i = 0; i < qualifiedSorted.Count; i++)
                 {
                     if (i < fieldSlots)

@@ -852,9 +852,9 @@ namespace WelriLix.ViewModels
             while (_queue.Slots.Count < BracketLoadBatchSize && _pendingFromBracket.Count > 0)
                 _queue.Slots.Add(_pendingFromBracket.Dequeue());
 
-            // The markers clear once the overflow is empty, even while that load's last pairs are
-            // still visible.
-            if (_pendingFromBracket.Count == 0)
+            // The markers clear once the overflow is empty and the queue has run dry, so they hold
+            // until the load's last pair has run.
+            if (_pendingFromBracket.Count == 0 && _queue.Slots.Count == 0)
             {
                 if (!string.IsNullOrEmpty(LoadedBracketName))
                     LoadedBracketName = string.Empty;
