@@ -472,7 +472,7 @@ namespace WelriLix.ViewModels
             // Map legacy TreeType codes to their current entries.
             if (options == RaceClass.TreeTypes)
             {
-                string canonical = code switch { "03" or "04" => "0", "11" => "1", "10" => "3", "S2" => "4", _ => code };
+                string canonical = code switch { "03" => "0", "04" => "1", "11" => "2", "10" => "3", "S2" => "4", _ => code };
                 for (int i = 0; i < options.Length; i++)
                     if (options[i].Code == canonical) return i;
             }

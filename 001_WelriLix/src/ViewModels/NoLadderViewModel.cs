@@ -168,7 +168,7 @@ public class NoLadderViewModel : ViewModelBase
     /// class's file xref ({fileBase}F.dat); falls back to the class Id (or the
     /// sanitized class name) for a class with no xref entry.
     /// </summary>
-    private string ResolveElimFile(string className)
+    internal string ResolveElimFile(string className)
     {
         if (_fileService != null)
         {

@@ -31,7 +31,7 @@ namespace WelriLix.ViewModels
         {
             _main = main;
             _database = database;
-            _reports = new ReportService(database);
+            _reports = new ReportService(database, name => main.NoLadder.ResolveElimFile(name));
 
             GenerateCommand = new RelayCommand(_ => OnGenerate(), _ => SelectedReport != null);
             PrintCommand = new RelayCommand(_ => OnPrint(silent: true), _ => SelectedReport != null);

@@ -445,12 +445,14 @@ public class SystemSettingsViewModel : ViewModelBase
     {
         get => ThemeManager.IsDarkMode;
         // The theme applies at once. Only DarkMode is persisted, through a freshly loaded
-        // configuration, so unsaved edits in Config are not written by toggling the theme.
+        // configuration, so unsaved edits in Config are not written by toggling the theme. The
+        // working Config takes the new value too, so its next Save keeps the theme.
         set
         {
             ThemeManager.ApplyTheme(value);
             OnPropertyChanged();
             OnPropertyChanged(nameof(ThemeLabel));
+            if (Config != null) Config.DarkMode = value;
             var data = Main?.DataService;
             if (data != null)
             {
@@ -1514,13 +1516,14 @@ public class SystemSettingsViewModel : ViewModelBase
         if (dlg.ShowDialog() == true)
         {
             var newDbDir = Path.GetDirectoryName(dlg.FileName) ?? _fileService.DataDirectory;
-            // Only the folder of the chosen path is passed to DatabaseService. The instance is
-            // disposed right after Initialize, and the running app keeps its current database.
+            // Only the folder of the chosen path is passed to DatabaseService, which names the file
+            // itself. The instance is disposed right after Initialize, and the running app keeps
+            // its current database.
             var db = new DatabaseService(newDbDir);
             db.Initialize();
             db.Dispose();
-            StatusMessage = $"New database created: {dlg.FileName}";
-            _auditService?.LogSystemEvent($"New database created: {dlg.FileName}");
+            StatusMessage = $"New database created: {db.DatabasePath}";
+            _auditService?.LogSystemEvent($"New database created: {db.DatabasePath}");
         }
     }
 
@@ -1893,6 +1896,7 @@ public class SystemSettingsViewModel : ViewModelBase
         ("AlignSensor",         "Align Sensors"),
         ("Tools",               "2750 Diagnostic Tools"),
         ("Event",               "Events"),
+        ("PreRegistration",     "Pre-Registrations"),
         ("PrinterSetup",        "Printer Setup"),
         ("ScoreboardControl",   "Scoreboard Control"),
         ("Utilities",           "Utilities"),
