@@ -4,9 +4,9 @@
 // answering Inserted the first time an ExternalRunId is seen and Updated after that. LANDAVEL sends
 // the status as a number: 0 Inserted, 1 Updated. Each run is written to standard output.
 //
-//   dotnet run --project stubs/Landavel -- --data stubs/Landavel/sample-data.json [--port 5300]
+//   dotnet run --project stubs/Landavel -- [--port 5300] [--data <absolute path>]
 //
-// The data file: { "raceTypes": [...], "venues": [...], "events": [...], "raceClasses": [...],
+// Without --data it serves sample-data.json beside it. The data file: { "raceTypes": [...], "venues": [...], "events": [...], "raceClasses": [...],
 //                  "entries": { "<eventId>": [...] } }, in LANDAVEL's JSON shapes.
 using System.Collections.Concurrent;
 using System.Text.Json;
