@@ -43,25 +43,10 @@ namespace WelriLix.Data
 
         protected override void OnModelCreating(ModelBuilder b)
         {
-            b.Entity<EventEntity>().ToTable("Events");
-            b.Entity<ClassEntity>().ToTable("Classes").HasQueryFilter(c => !c.IsDeleted);
-            b.Entity<DriverEntity>().ToTable("Drivers");
-            b.Entity<RegistrationEntity>().ToTable("Registrations");
-            b.Entity<PreRegistrationEntity>().ToTable("PreRegistrations")
-                .HasIndex(p => p.CloudRegistrationId).IsUnique();
-            b.Entity<ResultEntity>().ToTable("Results");
-            b.Entity<DqReasonEntity>().ToTable("DqReasons");
-            b.Entity<StagingSlotEntity>().ToTable("StagingSlots");
-            b.Entity<RoleEntity>().ToTable("Roles")
-                .HasMany(r => r.Permissions).WithOne().HasForeignKey(p => p.RoleId);
-            b.Entity<RolePermissionEntity>().ToTable("RolePermissions");
-            b.Entity<UserEntity>().ToTable("Users");
-            b.Entity<PrinterEntity>().ToTable("Printers");
-            b.Entity<ConfigEntry>().ToTable("Config");
-            b.Entity<AuditEntry>().ToTable("AuditLog");
-            b.Entity<BracketEntity>().ToTable("Brackets")
-                .HasMany(x => x.Pairings).WithOne().HasForeignKey(p => p.BracketId);
-            b.Entity<BracketPairingEntity>().ToTable("BracketPairings");
+            b.Entity<ClassEntity>().HasQueryFilter(c => !c.IsDeleted);
+            b.Entity<PreRegistrationEntity>().HasIndex(p => p.CloudRegistrationId).IsUnique();
+            b.Entity<RoleEntity>().HasMany(r => r.Permissions).WithOne().HasForeignKey(p => p.RoleId);
+            b.Entity<BracketEntity>().HasMany(x => x.Pairings).WithOne().HasForeignKey(p => p.BracketId);
         }
     }
 

@@ -22,9 +22,9 @@ namespace WelriLix.Services
         private readonly IDataService _db;
 
         /// <summary>Class name → its no-ladder file, as the No-Ladder screen resolves it (fileXref.dat first).</summary>
-        private readonly Func<string, string>? _elimFile;
+        private readonly Func<string, string> _elimFile;
 
-        public ReportService(IDataService db, Func<string, string>? elimFile = null) { _db = db; _elimFile = elimFile; }
+        public ReportService(IDataService db, Func<string, string> elimFile) { _db = db; _elimFile = elimFile; }
 
         public const string KeyRegistration = "Registration";
         public const string KeyCheckIn = "CheckIn";
@@ -316,7 +316,7 @@ namespace WelriLix.Services
             var pairs = new List<(string, string)>();
             // The empty default means a class with no stored history yields no open matches and no
             // No-Ladder section.
-            var file = _elimFile != null && _db.GetClass(classId) is { } cls ? _elimFile(cls.Name) : $"nl_{classId}F.dat";
+            var file = _db.GetClass(classId) is { } cls ? _elimFile(cls.Name) : $"nl_{classId}F.dat";
             var history = NoLadderHistory.FromJson(_db.GetConfig("noladder.hist." + file, ""));
             var open = history.Matches.Where(m => !m.IsDecided && !m.IsBye).ToList();
             if (open.Count == 0) return ("", pairs);
