@@ -1058,6 +1058,7 @@ public class MainViewModel : ViewModelBase, IDisposable
             case "Announcer": Announcer.RefreshDriverDetails(); break;
             case "Ladder": Ladder.LoadClasses(); break;
             case "NoLadder": NoLadder.LoadClasses(); break;
+            case "Staging": Staging.LoadData(); break;
             case "ChicagoShootout": Chicago.LoadClasses(); break;
             case "ClassDriver":
                 // ClassDriver, DVR, RaceControl and PreRegistration reset the data context before
