@@ -53,20 +53,32 @@ public partial class App : Application
             _db = local;
         }
 
-        if (!LicenseStartup.Ensure(_db)) { Shutdown(); return; }
-        if (!AppLicense.Create(_db).Current().IsValid)
+        // A client reads everything through its master, the licence gate first; an unreachable
+        // master ends the start.
+        try
         {
-            _autoActivator = new LicenseAutoActivator(_db, () => AppLogger.Info("License", "License approved and applied while running."));
-            _autoActivator.Start();
+            if (!LicenseStartup.Ensure(_db)) { Shutdown(); return; }
+            if (!AppLicense.Create(_db).Current().IsValid)
+            {
+                _autoActivator = new LicenseAutoActivator(_db, () => AppLogger.Info("License", "License approved and applied while running."));
+                _autoActivator.Start();
+            }
+
+            new SplashWindow().ShowDialog();
+
+            _vm = new MainViewModel(new FileService(dataDir), _db) { IsClientMode = cfg.IsClientMode };
+            ThemeManager.ApplyTheme(_db.LoadConfiguration().DarkMode);
+
+            if (!SignIn()) { Exit(); return; }
+            ShowMainWindow();
         }
-
-        new SplashWindow().ShowDialog();
-
-        _vm = new MainViewModel(new FileService(dataDir), _db) { IsClientMode = cfg.IsClientMode };
-        ThemeManager.ApplyTheme(_db.LoadConfiguration().DarkMode);
-
-        if (!SignIn()) { Exit(); return; }
-        ShowMainWindow();
+        catch (RemoteDataException ex)
+        {
+            AppLogger.Error("Startup", $"Master {cfg.MasterHost}:{cfg.MasterPort} unreachable", ex);
+            MessageBox.Show($"The master PC at {cfg.MasterHost}:{cfg.MasterPort} couldn't be reached.\n\n{ex.Message}",
+                BrandInfo.AppName, MessageBoxButton.OK, MessageBoxImage.Error);
+            Exit();
+        }
     }
 
     private bool SignIn()

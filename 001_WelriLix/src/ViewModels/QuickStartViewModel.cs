@@ -639,10 +639,7 @@ namespace WelriLix.ViewModels
 
             // Clearing before staging stops the previous run's times from showing during the next
             // one.
-            if (Race.ClearScoreboardCommand.CanExecute(null))
-            {
-                Race.ClearScoreboardCommand.Execute(null);
-            }
+            Race.OnClearScoreboard();
             _resultRecorded = false;
             SetFlow(QuickStartFlow.ReadyToStart);
         }
@@ -716,10 +713,7 @@ namespace WelriLix.ViewModels
             RaceNumber++;
             // Cleared after recording so the next run's result starts out unrecorded.
             _resultRecorded = false;
-            if (Race.ClearScoreboardCommand.CanExecute(null))
-            {
-                Race.ClearScoreboardCommand.Execute(null);
-            }
+            Race.OnClearScoreboard();
             SetFlow(QuickStartFlow.ReadyToStart);
         }
 
@@ -742,10 +736,7 @@ namespace WelriLix.ViewModels
                 return;
             }
 
-            if (Race.ClearScoreboardCommand.CanExecute(null))
-            {
-                Race.ClearScoreboardCommand.Execute(null);
-            }
+            Race.OnClearScoreboard();
             _resultRecorded = false;
             SetFlow(QuickStartFlow.ReadyToStart);
         }

@@ -2500,7 +2500,8 @@ public class RaceControlViewModel : ViewModelBase
 		StatusMessage = "Cleared — scoreboard, staged lanes & tree reset";
 	}
 
-	private void OnClearScoreboard()
+	/// <summary>Clears the times, the sensors and the pending result; the lane names and dial-ins stay.</summary>
+	public void OnClearScoreboard()
 	{
 		CancelAutoAccept();
 		CancelBlankTimer();

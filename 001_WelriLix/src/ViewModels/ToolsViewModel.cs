@@ -2,6 +2,7 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using WelriLix.Helpers;
+using WelriLix.Services;
 using WelriLix.Services.Protocols;
 
 namespace WelriLix.ViewModels
@@ -43,12 +44,7 @@ namespace WelriLix.ViewModels
             ClearTimesCommand = new RelayCommand(_ => ClearTimes());
 
             // -- Subscribe to transport events (read-only -- don't fight the main VM) --
-            var transport = _mainViewModel.RaceControl.Transport;
-            // These handlers only read and display; all sending still goes through the shared
-            // transport.
-            transport.DataReceived += OnPacketReceived;
-            transport.RawDataReceived += OnRawDataReceived;
-            transport.DataSent += OnDataSent;
+            AttachTransport();
 
             // -- Relay RaceControl changes --
             _mainViewModel.RaceControl.PropertyChanged += (_, e) =>
@@ -62,7 +58,28 @@ namespace WelriLix.ViewModels
                 // bindings here that the value changed.
                 if (e.PropertyName == nameof(RaceControlViewModel.TreeBrightness))
                     OnPropertyChanged(nameof(TreeBrightness));
+                // Connecting can install a new transport (serial to TCP); the handlers move to it.
+                if (e.PropertyName == nameof(RaceControlViewModel.Transport))
+                    AttachTransport();
             };
+        }
+
+        private ITimingTransport? _transport;
+
+        private void AttachTransport()
+        {
+            if (_transport != null)
+            {
+                _transport.DataReceived -= OnPacketReceived;
+                _transport.RawDataReceived -= OnRawDataReceived;
+                _transport.DataSent -= OnDataSent;
+            }
+            _transport = _mainViewModel.RaceControl.Transport;
+            // These handlers only read and display; all sending still goes through the shared
+            // transport.
+            _transport.DataReceived += OnPacketReceived;
+            _transport.RawDataReceived += OnRawDataReceived;
+            _transport.DataSent += OnDataSent;
         }
 
         // -- Flash reds (delegates to main VM) --
