@@ -95,6 +95,16 @@ public class DataTests
         Assert.Equal(new[] { "Ann Lee", "Bo Ray" }, regs.Select(r => r.Driver!.Name));
         Assert.All(regs, r => Assert.Equal("Super Pro", r.Class!.Name));
 
+        // A deleted driver is left out of Register All (the class's drivers, then RegisterMany),
+        // the driver list and the driver CSV export.
+        var gone = db.CreateDriver(new DriverEntity { Number = "9", Name = "Cy Doe", ClassId = cls.Id });
+        db.DeleteDriver(gone.Id);
+        Assert.Equal(0, db.RegisterMany(ev.Id, cls.Id, db.GetDriversByClass(cls.Id).Select(d => (d.Id, d.DialIn)).ToList()));
+        Assert.DoesNotContain(db.GetDrivers(), d => d.Id == gone.Id);
+        var csv = Path.Combine(t.Folder, "drivers.csv");
+        Assert.Equal(2, new WelriLix.Services.ImportExportService(db).ExportDrivers(csv));
+        Assert.DoesNotContain("Cy Doe", File.ReadAllText(csv));
+
         Assert.Equal(cls.Id, ClassEntity.TryParseCloudClassCode(cls.CloudClassCode, out var id) ? id : -1);
 
         // A deleted class is hidden, and creating it again brings the same row back.
@@ -136,6 +146,9 @@ public class DataTests
         var pair = Assert.Single(history);
         Assert.Equal(("Ann Lee", "Bo Ray"), (pair.Left.DriverName, pair.Right.DriverName));
         Assert.Single(db.GetRunHistory(driverNameSubstring: "Bo", mode: "Qualifying"));
+        // A deleted driver's runs stay in the history.
+        db.DeleteDriver(right.Id);
+        Assert.Single(db.GetRunHistory(eventId: ev.Id, mode: "Eliminations"));
 
         db.DisqualifyResult(l.Id, "Crossed centerline");
         Assert.Equal(3, db.GetResults(ev.Id).Count);

@@ -23,8 +23,12 @@ public static class DataReads
     public static List<ClassEntity> Classes(PelritraDbContext db) =>
         db.Classes.OrderBy(c => c.Name).ToList();
 
+    /// <summary>
+    /// Live drivers only; a deleted driver's results and registrations stay reachable through
+    /// their own reads.
+    /// </summary>
     public static List<DriverEntity> Drivers(PelritraDbContext db) =>
-        db.Drivers.Include(d => d.Class).OrderBy(d => d.Name).ToList();
+        db.Drivers.Include(d => d.Class).Where(d => !d.IsDeleted).OrderBy(d => d.Name).ToList();
 
     public static DriverEntity? Driver(PelritraDbContext db, int id) =>
         db.Drivers.Include(d => d.Class).FirstOrDefault(d => d.Id == id);
@@ -36,7 +40,7 @@ public static class DataReads
     public static ClassEntity? Class(PelritraDbContext db, int id) => db.Classes.Find(id);
 
     public static List<DriverEntity> DriversByClass(PelritraDbContext db, int classId) =>
-        db.Drivers.Where(d => d.ClassId == classId).OrderBy(d => d.Name).ToList();
+        db.Drivers.Where(d => d.ClassId == classId && !d.IsDeleted).OrderBy(d => d.Name).ToList();
 
     public static List<RegistrationEntity> Registrations(PelritraDbContext db, int eventId) =>
         db.Registrations.Include(r => r.Driver).Include(r => r.Class)
