@@ -29,9 +29,9 @@ namespace WelriLix.Helpers
                 Crosstalk = c.Crosstalk,
             }).ToList();
 
-        /// <summary>Soft-deleted drivers are left out.</summary>
+        /// <summary>GetDrivers already leaves soft-deleted drivers out.</summary>
         public static List<Driver> LoadDrivers(IDataService db) =>
-            db.GetDrivers().Where(d => !d.IsDeleted).Select(d => new Driver
+            db.GetDrivers().Select(d => new Driver
             {
                 DbId = d.Id,
                 ClassName = d.Class?.Name ?? string.Empty,
