@@ -60,12 +60,15 @@ public class TimingTests
         using var transport = new TcpTimingTransport { AutoReconnect = false };
         var frames = new BlockingCollection<byte[]>();
         transport.DataReceived += frames.Add;
+        int rawBytes = 0;
+        transport.RawDataReceived += chunk => Interlocked.Add(ref rawBytes, chunk.Length);
         Assert.True(transport.Open($"127.0.0.1:{port}"));
         byte[] Next() => frames.TryTake(out var f, 5000) ? f : throw new TimeoutException();
 
         IProtocol protocol = ProtocolFactory.Create(ProtocolFamily.P2750);
         transport.Write(protocol.BuildPortCheckCommand());
         Assert.Equal(PacketType.PortAckReply, protocol.ClassifyPacket(Next()));
+        Assert.True(Volatile.Read(ref rawBytes) > 0);
 
         transport.Write(protocol.BuildVersionCommand());
         var version = Next();

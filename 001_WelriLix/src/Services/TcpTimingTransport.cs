@@ -222,6 +222,7 @@ public sealed class TcpTimingTransport : ITimingTransport, IDisposable
 
             var chunk = new byte[n];
             Buffer.BlockCopy(buf, 0, chunk, 0, n);
+            RawDataReceived?.Invoke(chunk);
 
             // DataReceived and Error handlers run on this thread-pool thread while _lock is held.
             // A handler that waits on another thread taking _lock would deadlock.
