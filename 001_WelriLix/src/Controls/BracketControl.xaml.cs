@@ -576,6 +576,8 @@ public partial class BracketControl : UserControl
             targetSlot.IsWinner = false;
             targetSlot.IsEliminated = false;
 
+            ClearDownstream(targetSlot);
+
             AutoAdvanceBye(targetSlot);
             RenderBracket();
 
