@@ -123,13 +123,24 @@ public class RaceClass : INotifyPropertyChanged
         // Order must match FromDataLine's offsets. With the defaults this is
         // "03"+"0"+"4"+"0"+"0"+"0"+"0"+"0"+"00"+"00"+"00" = 15 characters. Each single-character
         // field must stay one character.
-        string flags = TreeType + LadderSeed + MaxLosses + QuickType + CSelimType + ClassIndex + LadderSort
+        string flags = TreeCode(TreeType) + LadderSeed + MaxLosses + QuickType + CSelimType + ClassIndex + LadderSort
                        + AutostartType + AutostartSTG + AutostartGO + AutostartOUT;
         // Tab-separated, so a Name containing a tab splits into extra fields on reading. F3 and
         // decimal.TryParse both use the current culture, so the ET columns read back only under
         // the same decimal separator.
         return $"{Name}\t{MinET:F3}\t{MaxET:F3}\t{flags}";
     }
+
+    /// <summary>Maps a one-digit TreeTypes value to the two-character code with the same label.</summary>
+    private static string TreeCode(string treeType) => treeType switch
+    {
+        "0" => "03",
+        "1" => "04",
+        "2" => "11",
+        "3" => "10",
+        "4" => "S2",
+        _   => treeType,
+    };
 
     /// <summary>
     /// Parses a full ET row from t_class. The CLASS flag string is 15 characters
