@@ -96,8 +96,10 @@ public sealed class AccutimeScoreboard : IDisposable
         {
             // WriteTimeout is 1000 ms, so a stalled device throws instead of holding _gate
             // indefinitely.
-            port = new SerialPort(portName, _baud) { WriteTimeout = 1000 };
-            port.Open();
+            var opened = new SerialPort(portName, _baud) { WriteTimeout = 1000 };
+            try { opened.Open(); }
+            catch { opened.Dispose(); throw; }
+            port = opened;
             AppLogger.Info("Accutime", $"serial opened {portName} @ {_baud} baud");
         }
         port.Write(payload);
