@@ -17,7 +17,8 @@ public static class CsvFile
             for (int i = 0; i < row.Length; i++)
             {
                 if (i > 0) sb.Append(',');
-                sb.Append(Quote(row[i]));
+                // A row of one empty value is written as "" so it does not become a blank line.
+                sb.Append(row.Length == 1 && string.IsNullOrEmpty(row[i]) ? "\"\"" : Quote(row[i]));
             }
             // Every row ends in CRLF, including the last. A zero-length row becomes an empty line,
             // which Read skips.
