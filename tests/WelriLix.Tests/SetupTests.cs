@@ -50,6 +50,23 @@ public class SetupTests
     }
 
     [Fact]
+    public void LegacyFiles_KeepEmptyRecordsDigitClassNamesAndLongXrefEntries()
+    {
+        using var t = new TempDatabase(initialize: false);
+        var files = new FileService(t.Folder);
+        files.SaveConfiguration(new AppConfiguration { DataCommPort = "", ServerPort = 8080 });
+        Assert.Equal(8080, files.LoadConfiguration().ServerPort);
+
+        var queue = new StagingQueue();
+        queue.Slots.Add(new StagingEntry { ClassName = "4 Cyl", LeftDriver = "Ann" });
+        files.SaveStagingQueue(queue);
+        Assert.Equal("4 Cyl", files.LoadStagingQueue().Slots[0].ClassName);
+
+        files.SaveFileXref(new List<FileXrefEntry> { new() { ClassName = "Super Pro", FileBase = "superpro_eliminations" } });
+        Assert.Equal("Super Pro", Assert.Single(files.LoadFileXref()).ClassName);
+    }
+
+    [Fact]
     public void ImportExport_LegacyDatResults_PairAndSkipRepeats()
     {
         using var t = new TempDatabase();

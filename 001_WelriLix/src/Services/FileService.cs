@@ -147,10 +147,10 @@ public class FileService
             var className = "";
             if (dc1Pos > 0)
             {
-                // Every leading digit is skipped, which removes the sort digit that
-                // SaveStagingQueue writes before the class name.
+                // Only the single leading sort digit that SaveStagingQueue writes before the class
+                // name is skipped.
                 int j = 0;
-                while (j < dc1Pos && sortAndClass[j] >= '0' && sortAndClass[j] <= '9') j++;
+                if (sortAndClass[0] >= '0' && sortAndClass[0] <= '9') j++;
                 className = j < dc1Pos ? sortAndClass[j..] : "";
             }
 
@@ -220,10 +220,11 @@ public class FileService
         if (!File.Exists(path)) return cfg;
 
         var content = File.ReadAllText(path, Encoding.Latin1);
-        // Empty records are dropped here, so each setting is found by its position among the
-        // non-empty records. Reads below must follow SaveConfiguration's write order, records 1 to
-        // 36.
-        var lines = content.Split('\r', StringSplitOptions.RemoveEmptyEntries);
+        // Empty records are kept, so each setting is found by its position among all records; only
+        // the empty tail after the final CR is dropped. Reads below must follow SaveConfiguration's
+        // write order, records 1 to 36.
+        var lines = content.Split('\r');
+        if (lines[^1].TrimStart('\n').Length == 0) lines = lines[..^1];
 
         // Helper to get line, empty when past the end
         string Line(int index) => index < lines.Length ? lines[index] : "";
@@ -421,8 +422,7 @@ public class FileService
         // CR or LF inside a heading would split the record.
         text = text.Replace("\r", "").Replace("\n", "");
         // An empty heading becomes a single space so the record is never empty. LoadConfiguration
-        // splits with RemoveEmptyEntries, so an empty record would be dropped and every later
-        // field would be read one position early.
+        // reads every field by its position, so each record keeps its place.
         if (string.IsNullOrEmpty(text)) text = " ";
         if (text.Length >= width) return text[..width];
         // Any odd extra space goes on the right: "ABC" at width 8 gives 2 spaces left and 3 right.
@@ -507,6 +507,9 @@ public class FileService
             // The name runs to the next null byte, or to end of file if there is none.
             while (textEnd < data.Length && data[textEnd] != 0)
                 textEnd++;
+            // A printable low length byte just before the name is not part of it.
+            if (textStart > 0 && ((data[textStart - 1] << 8) | data[textStart]) == textEnd - textStart - 1)
+                textStart++;
 
             var fields = Encoding.Latin1.GetString(data, textStart, textEnd - textStart)
                                           .Split('\t');
