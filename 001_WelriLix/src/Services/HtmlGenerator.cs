@@ -811,13 +811,13 @@ async function loadQueue() {{
     q.forEach((item, i) => {{
       // Left lane
       if (item.left && item.left !== '- none -') {{
-        lq.innerHTML += `<div class=""q-item""><div><div class=""cls"">${{esc(item.className)}}</div><div class=""name"">${{esc(item.left)}}</div></div><button class=""q-remove"" onclick=""removeFromQueue(${{i}})"">&times;</button></div>`;
+        lq.innerHTML += `<div class=""q-item""><div><div class=""cls"">${{esc(item.className)}}</div><div class=""name"">${{esc(item.left)}}</div></div><button class=""q-remove"" onclick=""removeFromQueue(${{item.index}})"">&times;</button></div>`;
       }} else {{
         lq.innerHTML += `<div class=""q-bye"">— empty —</div>`;
       }}
       // Right lane
       if (item.right && item.right !== '- none -') {{
-        rq.innerHTML += `<div class=""q-item""><div><div class=""cls"">${{esc(item.className)}}</div><div class=""name"">${{esc(item.right)}}</div></div><button class=""q-remove"" onclick=""removeFromQueue(${{i}})"">&times;</button></div>`;
+        rq.innerHTML += `<div class=""q-item""><div><div class=""cls"">${{esc(item.className)}}</div><div class=""name"">${{esc(item.right)}}</div></div><button class=""q-remove"" onclick=""removeFromQueue(${{item.index}})"">&times;</button></div>`;
       }} else {{
         rq.innerHTML += `<div class=""q-bye"">— empty —</div>`;
       }}
@@ -960,16 +960,17 @@ setInterval(loadQueue, 3000);
     {
         var queue = _main.Staging.Queue;
         var sb = new StringBuilder("[");
-        foreach (var slot in queue.Slots)
+        for (int i = 0; i < queue.Slots.Count; i++)
         {
+            var slot = queue.Slots[i];
             if (slot.IsEmpty) continue;
             if (sb.Length > 1) sb.Append(',');
-            sb.Append($"{{\"className\":\"{EscapeJs(slot.ClassName)}\",\"left\":\"{EscapeJs(slot.LeftDriver)}\",\"right\":\"{EscapeJs(slot.RightDriver)}\"}}");
+            sb.Append($"{{\"index\":{i},\"className\":\"{EscapeJs(slot.ClassName)}\",\"left\":\"{EscapeJs(slot.LeftDriver)}\",\"right\":\"{EscapeJs(slot.RightDriver)}\"}}");
         }
         sb.Append(']');
         return sb.ToString();
     }
 
     private static string EscapeJs(string s) =>
-        s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("'", "\\'").Replace("\n", "\\n");
+        s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n");
 }
