@@ -28,6 +28,9 @@ public class SetupTests
         using var source = new TempDatabase();
         using var target = new TempDatabase();
         SeedRace(source.Db);
+        var ran = new DateTime(2026, 4, 10, 13, 5, 0);
+        foreach (var r in source.Db.GetContext().Results) r.Timestamp = ran;
+        source.Db.GetContext().SaveChanges();
         string F(string name) => Path.Combine(source.Folder, name);
         var io = new ImportExportService(source.Db);
         Assert.Equal(1, io.ExportClasses(F("classes.csv")));
@@ -47,6 +50,7 @@ public class SetupTests
         var ann = target.Db.GetDrivers().Single(d => d.Name == "Ann Lee");
         Assert.Equal(("12", 9.5m, "Austin", "Super Pro"), (ann.Number, ann.DialIn, ann.Custom1, ann.Class!.Name));
         Assert.Equal(2, target.Db.GetRunHistory(eventId: target.Db.GetActiveEvent()!.Id).Count);
+        Assert.All(target.Db.GetResults(target.Db.GetActiveEvent()!.Id), r => Assert.Equal(ran, r.Timestamp));
     }
 
     [Fact]

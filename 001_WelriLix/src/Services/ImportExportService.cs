@@ -325,6 +325,8 @@ public class ImportExportService
             // dropped here from a group that still saves something are not counted in Skipped.
             built = built.Where(r => seen.Add(Signature(r))).ToList();
             if (built.Count == 0) { skipped += group.Count; continue; }
+            // Capture the file's stamps before saving, because the loop after the save writes them back.
+            var origTimes = built.Select(r => r.Timestamp).ToList();
 
             try
             {
@@ -340,6 +342,10 @@ public class ImportExportService
                 }
                 else
                     foreach (var r in built) _db.SaveResult(r);
+                // Put back the stamps read from the file, so the stored runs keep their recorded time.
+                for (var i = 0; i < built.Count; i++)
+                    if (origTimes[i] != default) built[i].Timestamp = origTimes[i];
+                _db.GetContext().SaveChanges();
                 saved += built.Count;
             }
             catch (Exception ex)
@@ -389,6 +395,8 @@ public class ImportExportService
         };
         if (int.TryParse(Cell(header, row, "RoundNumber").Trim(), out var rn))
             r.RoundNumber = rn;
+        if (DateTime.TryParse(Cell(header, row, "Timestamp").Trim(), CultureInfo.InvariantCulture, DateTimeStyles.None, out var ts))
+            r.Timestamp = ts;
         if (driverName.Length > 0 && driverByName.TryGetValue(driverName, out var drv))
         {
             r.DriverId = drv.Id;
