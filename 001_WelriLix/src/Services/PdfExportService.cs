@@ -106,7 +106,7 @@ public static class PdfExportService
             // White is painted first because a Pbgra32 bitmap starts transparent.
             dc.DrawRectangle(Brushes.White, null, new Rect(0, 0, wDip, hDip));
             // Drawn in DIPs; the 150 dpi bitmap scales this to the pixel size.
-            dc.DrawRectangle(new VisualBrush(pageVisual), null,
+            dc.DrawRectangle(new VisualBrush(pageVisual) { ViewboxUnits = BrushMappingMode.Absolute, Viewbox = new Rect(0, 0, wDip, hDip) }, null,
                 new Rect(0, 0, wDip, hDip));
         }
 
