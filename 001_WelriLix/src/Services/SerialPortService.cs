@@ -300,11 +300,10 @@ public partial class SerialPortService : ITimingTransport, IDisposable
     /// </summary>
     private void HandleIoFailure(string source)
     {
-        // With AutoReconnect off, this returns before any state change, leaving state Connected
-        // and the closed port in place. The in-flight flag stops a watchdog tick and a failed
-        // write from starting two loops.
+        // With AutoReconnect off, this closes the dead port and reports Disconnected. The
+        // in-flight flag stops a watchdog tick and a failed write from starting two loops.
         if (_disposed) return;
-        if (!AutoReconnect) return;
+        if (!AutoReconnect) { Close(); return; }
         if (_reconnectInFlight) return;
         if (string.IsNullOrEmpty(_currentPortName)) return;
 
