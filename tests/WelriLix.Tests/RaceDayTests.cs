@@ -53,6 +53,14 @@ public class RaceDayTests
     }
 
     [Fact]
+    public void Standings_RunWithoutAnEtRanksLast()
+    {
+        var rows = new[] { "", "9.100", "8.900" }.Select(et => new StandingsRow { ET = et }).ToList();
+        Assert.Equal(new[] { "8.900", "9.100", "" }, StandingsRanking.ApplySort(rows, "ET").Select(r => r.ET));
+        Assert.Equal(new[] { "8.900", "9.100", "" }, StandingsRanking.ApplySort(rows, "Closest to Dial-In").Select(r => r.ET));
+    }
+
+    [Fact]
     public void StagingQueue_ShiftsFromTheTop()
     {
         var queue = new StagingQueue();

@@ -5,8 +5,8 @@ namespace WelriLix.Services;
 
 public static class StandingsRanking {
     public static IEnumerable<StandingsRow> ApplySort(IEnumerable<StandingsRow> source, string sort) => sort switch {
-        "ET" => source.OrderBy(r => ParseDecimal(r.ET)),
-        "Closest to Dial-In" => source.OrderBy(r => {
+        "ET" => source.OrderBy(r => ParseDecimal(r.ET) < 0m).ThenBy(r => ParseDecimal(r.ET)),
+        "Closest to Dial-In" => source.OrderBy(r => ParseDecimal(r.ET) < 0m).ThenBy(r => {
             decimal et = ParseDecimal(r.ET);
             decimal dialIn = ParseDecimal(r.DialIn);
             return dialIn > 0m ? Math.Abs(et - dialIn) : et;
