@@ -60,6 +60,18 @@ public class LiveEventService : IDisposable
         PushNow(channel, data);
     }
 
+    // Writes an SSE comment line to one client under the publish lock, so it never splits a
+    // frame; a write to a closed socket throws to the caller.
+    public void Ping(Stream outputStream)
+    {
+        var ping = Encoding.UTF8.GetBytes(": ping\n\n");
+        lock (_publishLock)
+        {
+            outputStream.Write(ping, 0, ping.Length);
+            outputStream.Flush();
+        }
+    }
+
     // Returns true if at least one non-dead client is subscribed to the given channel.
     public bool HasClients(string channel)
     {

@@ -221,8 +221,10 @@ public class WebServerService : IDisposable
             // so blocking here is fine.
             LiveEvents.RegisterClient(stream, topic, serverCt).Wait(serverCt);
 
-            // Block this request thread until the server stops.
-            serverCt.WaitHandle.WaitOne();
+            // Block this request thread until the server stops or the client goes
+            // away; a comment line is written periodically so a closed socket throws.
+            while (!serverCt.WaitHandle.WaitOne(TimeSpan.FromSeconds(30)))
+                LiveEvents.Ping(stream);
         }
         catch (OperationCanceledException) { /* server stopping */ }
         catch (Exception ex)
