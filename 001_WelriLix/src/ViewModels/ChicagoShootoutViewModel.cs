@@ -362,12 +362,10 @@ namespace WelriLix.ViewModels
                 return;
             }
 
-            // The round to pair = one past the fewest recorded runs of any field
-            // driver, so this advances naturally each time a round clears.
-            var roundNum = _state.Field.Min(f => _state.Results.Count(r => r.DriverId == f.Id)) + 1;
+            var roundNum = NextRound(_state);
 
             List<(string Left, string Right)> pairs;
-            // With Rounds = 3, once every driver holds 3 records roundNum is 4, and that is staged
+            // With Rounds = 3, once round 3 is fully decided roundNum is 4, and that is staged
             // as the final (round Rounds + 1).
             var isFinal = roundNum > Rounds;
             if (isFinal)
@@ -419,6 +417,14 @@ namespace WelriLix.ViewModels
         }
 
         /// <summary>
+        /// The round to pair = the lowest round with an undecided match, else one past the highest
+        /// staged round, so this advances naturally each time a round clears.
+        /// </summary>
+        private static int NextRound(ChicagoState state) =>
+            state.Matches.Where(m => !m.IsDecided).Select(m => m.Round).DefaultIfEmpty(
+                state.Matches.Select(m => m.Round).DefaultIfEmpty(0).Max() + 1).Min();
+
+        /// <summary>
         /// Pairs a regular round through the engine from the seeded field and the
         /// results of the earlier rounds. Byes are recorded as wins at once.
         /// </summary>
@@ -445,8 +451,7 @@ namespace WelriLix.ViewModels
             {
                 if (pr.IsBye)
                 {
-                    // A bye is stored as a winning run. It counts toward the fewest-runs round
-                    // number and toward standings like any win.
+                    // A bye is stored as a winning run. It counts toward standings like any win.
                     _state.Results.Add(new ChicagoRunRecord { DriverId = pr.Left.Id, Round = roundNum, Win = true, Bye = true });
                     // The bye's Winner is set at once, matching the win recorded above. The bye
                     // has no Right lane.
@@ -635,12 +640,9 @@ namespace WelriLix.ViewModels
                 .FirstOrDefault(m => m.Round == rounds + 1 && m.IsDecided);
             var champion = champ?.Winner ?? string.Empty;
 
-            // An empty field yields 0 here, so the reported round is 1.
-            var minRunsCount = state.Field.Count > 0
-                ? state.Field.Min(f => state.Results.Count(r => r.DriverId == f.Id))
-                : 0;
-            // Computed exactly as BuildLiveView does, capped at the final.
-            var current = Math.Min(minRunsCount + 1, rounds + 1);
+            // Computed exactly as BuildLiveView does, capped at the final. With no matches the
+            // reported round is 1.
+            var current = Math.Min(NextRound(state), rounds + 1);
 
             var rows = standings.Select(s => ToRow(s, champion)).ToList();
             return new ChicagoSummary(className, rounds, current, champion, rows);
@@ -663,12 +665,9 @@ namespace WelriLix.ViewModels
                 return;
             }
 
-            // Current round = one past the fewest runs any field driver has logged,
-            // capped at the final (Rounds + 1).
-            var minRoundsRun = _state.Field.Min(f => _state.Results.Count(r => r.DriverId == f.Id));
-            // Example: with Rounds = 3 and every driver at 3 or more records, the round is held at
-            // 4, the final.
-            CurrentRound = Math.Min(minRoundsRun + 1, Rounds + 1);
+            // Current round = the next round to pair, capped at the final (Rounds + 1).
+            // Example: with Rounds = 3 and round 3 fully decided, the round is held at 4, the final.
+            CurrentRound = Math.Min(NextRound(_state), Rounds + 1);
 
             // The board shows the lowest round that still has an undecided match. Once all are
             // decided it shows the highest round; with no matches it shows round 0, which is
