@@ -524,8 +524,8 @@ namespace WelriLix.ViewModels
                 return null;
             }
 
-            // Duplicate names are checked only when adding, and the check ignores case.
-            if (isNew && Classes.Any(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase)))
+            // Duplicate names are checked against every other class, and the check ignores case.
+            if (Classes.Any(c => (isNew || !ReferenceEquals(c, SelectedClass)) && string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase)))
             {
                 StatusMessage = "A class with this name already exists";
                 return null;
