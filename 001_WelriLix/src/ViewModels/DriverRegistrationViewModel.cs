@@ -292,10 +292,10 @@ public class DriverRegistrationViewModel : ViewModelBase, IUnsavedEditGuard
         _sanction = StockIndexService.ParseSanction(cfg.TrackSanctioningBody);
         OnPropertyChanged(nameof(FieldLabels));
 
-        // The refilter runs before MarkClean, so a refresh takes the current form contents as the
-        // new clean baseline.
+        // The refilter runs before MarkClean; the baseline is taken only on the first load, so a
+        // refresh keeps unsaved form edits detectable.
         FilterDrivers();
-        MarkClean();
+        if (_cleanSnapshot.Length == 0) MarkClean();
         StatusMessage = $"Loaded {_allDrivers.Count} drivers";
     }
 
