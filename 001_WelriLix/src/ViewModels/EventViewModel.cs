@@ -427,8 +427,8 @@ public class EventViewModel : ViewModelBase
             if (cloud is null)
             {
                 // Publishing a public page is the master PC's job.
-                RegistrationStatus = "Saved. Publishing to the cloud runs on the master PC.";
                 LoadEvents();
+                RegistrationStatus = "Saved. Publishing to the cloud runs on the master PC.";
                 return;
             }
 
@@ -443,7 +443,9 @@ public class EventViewModel : ViewModelBase
         finally
         {
             IsPublishing = false;
+            var outcomeStatus = RegistrationStatus;
             LoadEvents();
+            RegistrationStatus = outcomeStatus;
         }
     }
 
@@ -587,9 +589,11 @@ public class EventViewModel : ViewModelBase
             return;
         }
         // Order is zero-based and taken before the add, so the first row gets 0 and key "extra1".
+        var keyNumber = RegistrationFields.Count + 1;
+        while (RegistrationFields.Any(f => f.Key == $"extra{keyNumber}")) keyNumber++;
         RegistrationFields.Add(new RegistrationFieldRow
         {
-            Key = $"extra{RegistrationFields.Count + 1}",
+            Key = $"extra{keyNumber}",
             Label = "New question",
             Type = "text",
             Order = RegistrationFields.Count
