@@ -360,7 +360,7 @@ public class PrinterSetupViewModel : ViewModelBase, IDisposable
             }
             else
             {
-                dataService.AddPrinter(p);
+                _editId = dataService.AddPrinter(p).Id;
                 StatusMessage = $"Added: {p.Name}";
             }
             LoadPrinters();
