@@ -34,6 +34,11 @@ namespace WelriLix.ViewModels
                     // of changes, including those made through this tab's setter.
                     OnPropertyChanged(nameof(TreeBrightness));
                 }
+                else if (e.PropertyName == nameof(RaceControlViewModel.IsConnected)
+                    || e.PropertyName == nameof(RaceControlViewModel.ChipRevision))
+                {
+                    OnPropertyChanged(nameof(HardwareRevision));
+                }
             };
         }
 
