@@ -131,3 +131,13 @@ public static class UiThread
         }
     }
 }
+
+/// <summary>
+/// Test classes run side by side and several block pool threads while they wait, so the pool
+/// starts wide enough that a socket completion is never kept waiting past the code's timeouts.
+/// </summary>
+internal static class ThreadPoolWidth
+{
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Widen() => ThreadPool.SetMinThreads(64, 64);
+}
