@@ -229,7 +229,7 @@ public class DataTests
     {
         using var t = new TempDatabase();
         var (ev, cls, drv) = Seed(t.Db);
-        var api = new DataApiServer(new RacdDbContextFactory(t.Db.DatabasePath));
+        var api = new DataApiServer(new PelritraDbContextFactory(t.Db.DatabasePath));
         using var host = new LoopbackHttpHost(ctx => api.Handle(ctx, ctx.Request.Url!.AbsolutePath));
         using var client = new RemoteDataService("127.0.0.1", host.Port) { CurrentUser = "tower" };
 

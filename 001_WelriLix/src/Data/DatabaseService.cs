@@ -18,7 +18,7 @@ namespace WelriLix.Data
 {
     /// <summary>
     /// SQLite-backed implementation of <see cref="IDataService"/>. Owns the EF Core
-    /// <see cref="RacdDbContext"/>, creates the <c>racd.db</c> file in the data
+    /// <see cref="PelritraDbContext"/>, creates the <c>racd.db</c> file in the data
     /// directory on first launch if it doesn't exist yet, and exposes
     /// pre-race snapshot + restore helpers so operators can roll back a bad event.
     /// </summary>
@@ -41,7 +41,7 @@ namespace WelriLix.Data
         private readonly string _dataDirectory;
         private readonly string _dbPath;
         private readonly string _backupDir;
-        private RacdDbContext? _db;
+        private PelritraDbContext? _db;
         /// <summary>
         /// Kept here as well as on the context, so a context built later (after ResetContext or a
         /// restore) still stamps the same user.
@@ -86,11 +86,11 @@ namespace WelriLix.Data
         /// use, after which this hands back the same context until
         /// <see cref="ResetContext"/> or <see cref="Dispose"/> is called.
         /// </summary>
-        public RacdDbContext GetContext()
+        public PelritraDbContext GetContext()
         {
             if (_db == null)
             {
-                _db = new RacdDbContext(_dbPath);
+                _db = new PelritraDbContext(_dbPath);
                 // Copied at creation so audit stamps carry over when the context is rebuilt.
                 _db.CurrentUser = _currentUser;
             }
@@ -100,7 +100,7 @@ namespace WelriLix.Data
         /// <summary>
         /// Drop the current context so the next <see cref="GetContext"/>
         /// call reopens against the same file. Used after a restore completes;
-        /// callers should not hold on to an <see cref="RacdDbContext"/> across this call.
+        /// callers should not hold on to an <see cref="PelritraDbContext"/> across this call.
         /// </summary>
         public void ResetContext()
         {
@@ -174,7 +174,7 @@ namespace WelriLix.Data
         /// a changed password or a hand-edited permission set, and new screen
         /// keys added here extend the built-in roles' permission sets automatically.
         /// </summary>
-        private static void SeedDefaultRolesAndAdmin(RacdDbContext db)
+        private static void SeedDefaultRolesAndAdmin(PelritraDbContext db)
         {
             // Adding a screen key to a list here grants it to that role on the next boot. Removing
             // one revokes nothing on existing databases, because only missing keys are ever added.
@@ -249,7 +249,7 @@ namespace WelriLix.Data
             }
         }
 
-        private static void SeedDefaultDqReasons(RacdDbContext db)
+        private static void SeedDefaultDqReasons(PelritraDbContext db)
         {
             // Seeds only an empty table. Once an operator has rows, the defaults never return,
             // unless every row is deleted, in which case all seven come back on the next boot.
@@ -591,7 +591,7 @@ namespace WelriLix.Data
         /// so a statement that fails midway leaves the database untouched rather
         /// than half-updated. A failed migration is rethrown to the boot path.
         /// </summary>
-        private static void MigrateSchema(RacdDbContext db)
+        private static void MigrateSchema(PelritraDbContext db)
         {
             // Columns added over time. SQLite has no "ADD COLUMN IF NOT EXISTS",
             // so duplicate-column errors are expected for already-migrated databases.
@@ -927,7 +927,7 @@ namespace WelriLix.Data
         /// instead and is mapped onto the System Admin role. Every successful
         /// login is written to the audit log.
         /// </summary>
-        internal static UserEntity? Authenticate(RacdDbContext db, string username, string password)
+        internal static UserEntity? Authenticate(PelritraDbContext db, string username, string password)
         {
             // The name is trimmed and compared ignoring case for this account only. A null
             // username throws here. This branch returns before any Users lookup, so a stored user
@@ -1081,7 +1081,7 @@ namespace WelriLix.Data
         /// Booleans are stored as "Y"/"N"; missing or unparsable values fall back
         /// to their defaults. Out-of-range values are healed and logged.
         /// </summary>
-        internal static AppConfiguration LoadConfiguration(RacdDbContext db)
+        internal static AppConfiguration LoadConfiguration(PelritraDbContext db)
         {
             var cfg = new AppConfiguration();
             var all = db.Config.ToDictionary(c => c.Key, c => c.Value);
@@ -1241,7 +1241,7 @@ namespace WelriLix.Data
         /// Writes every <see cref="AppConfiguration"/> field back to the key/value
         /// config table, updating existing rows and adding missing ones.
         /// </summary>
-        internal static void SaveConfiguration(RacdDbContext db, AppConfiguration cfg)
+        internal static void SaveConfiguration(PelritraDbContext db, AppConfiguration cfg)
         {
             var all = db.Config.ToDictionary(c => c.Key, c => c);
 

@@ -11,7 +11,7 @@ namespace WelriLix.Data
     public interface IDataService
     {
         string? CurrentUser { get; set; }
-        RacdDbContext GetContext();
+        PelritraDbContext GetContext();
         void ResetContext();
 
         List<EventEntity> GetEvents();

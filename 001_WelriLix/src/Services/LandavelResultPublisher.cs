@@ -149,7 +149,7 @@ namespace WelriLix.Services
             if (result.DriverId is int did)
             {
                 // This context is short-lived and is disposed before the HTTP call starts.
-                using var ctx = new RacdDbContext(_db.DatabasePath);
+                using var ctx = new PelritraDbContext(_db.DatabasePath);
                 var dbDriver = ctx.Drivers.FirstOrDefault(d => d.Id == did);
                 // An empty or non-GUID LandavelDriverId leaves driverGuid null, and BuildRun then
                 // sends the driver's name instead.
@@ -275,7 +275,7 @@ namespace WelriLix.Services
         private Guid? TryResolveLandavelEventId(int localEventId)
         {
             EventEntity? ev;
-            using (var ctx = new RacdDbContext(_db.DatabasePath))
+            using (var ctx = new PelritraDbContext(_db.DatabasePath))
                 ev = ctx.Events.FirstOrDefault(e => e.Id == localEventId);
             // An unknown local event is treated the same as an event that has no LANDAVEL link.
             if (ev == null) return null;
@@ -293,7 +293,7 @@ namespace WelriLix.Services
         {
             try
             {
-                using var db = new RacdDbContext(_db.DatabasePath);
+                using var db = new PelritraDbContext(_db.DatabasePath);
                 var raw = db.Config.FirstOrDefault(c => c.Key == "TrackTimeZone")?.Value;
                 if (string.IsNullOrWhiteSpace(raw)) return null;
                 // Throws TimeZoneNotFoundException for an unknown ID, which is handled below;

@@ -1148,7 +1148,7 @@ public class MainViewModel : ViewModelBase, IDisposable
         // to the connected clients. Client PC: listen for the master's change notifications.
         if (_localDb is not null)
         {
-            _webServer.DataApi = new DataApiServer(new RacdDbContextFactory(_localDb.DatabasePath), 8);
+            _webServer.DataApi = new DataApiServer(new PelritraDbContextFactory(_localDb.DatabasePath), 8);
             // DataWrites.Changed is a static event. Dispose unsubscribes it.
             if (!_webServerWired) DataWrites.Changed += OnDataWritten;
         }

@@ -6,11 +6,11 @@ namespace WelriLix.Data
     /// The EF Core context over the event database (<c>racd.db</c>, SQLite). Table names follow the
     /// DbSet names, which the schema patch in <see cref="DatabaseService"/> writes raw SQL against.
     /// </summary>
-    public class RacdDbContext : DbContext
+    public class PelritraDbContext : DbContext
     {
         private readonly string _dbPath;
 
-        public RacdDbContext(string dbPath) => _dbPath = dbPath;
+        public PelritraDbContext(string dbPath) => _dbPath = dbPath;
 
         /// <summary>Stamped into the audit rows this context writes.</summary>
         public string? CurrentUser { get; set; }
@@ -50,13 +50,13 @@ namespace WelriLix.Data
         }
     }
 
-    /// <summary>Opens a new <see cref="RacdDbContext"/> on one database file per call.</summary>
-    public class RacdDbContextFactory
+    /// <summary>Opens a new <see cref="PelritraDbContext"/> on one database file per call.</summary>
+    public class PelritraDbContextFactory
     {
         private readonly string _dbPath;
 
-        public RacdDbContextFactory(string dbPath) => _dbPath = dbPath;
+        public PelritraDbContextFactory(string dbPath) => _dbPath = dbPath;
 
-        public RacdDbContext Create() => new(_dbPath);
+        public PelritraDbContext Create() => new(_dbPath);
     }
 }
