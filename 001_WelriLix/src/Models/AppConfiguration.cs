@@ -248,7 +248,7 @@ namespace WelriLix.Models
             // --- numeric ranges -------------------------------------------
             if (BufferSync is < 0 or > 100)
                 errors.Add($"Buffer sync must be 0–100 (got {BufferSync})");
-            if (AutoAcceptDelay is < 0 or > MinTrackRaceLength)
+            if (AutoAcceptDelay is < 0 or > 60)
                 errors.Add($"Auto-accept delay must be 0–60 seconds (got {AutoAcceptDelay})");
             if (ScoreboardHoldTime is < 0 or > 120)
                 errors.Add($"Scoreboard hold time must be 0–120 seconds (got {ScoreboardHoldTime})");
@@ -347,7 +347,7 @@ namespace WelriLix.Models
             LineFeedCount = Clamp(nameof(LineFeedCount), LineFeedCount, 0, 99, 3, fixes);
             AutoPrint = Clamp(nameof(AutoPrint), AutoPrint, 0, 9, 0, fixes);
             BufferSync = Clamp(nameof(BufferSync), BufferSync, 0, 100, 0, fixes);
-            AutoAcceptDelay = Clamp(nameof(AutoAcceptDelay), AutoAcceptDelay, 0, MinTrackRaceLength, 0, fixes);
+            AutoAcceptDelay = Clamp(nameof(AutoAcceptDelay), AutoAcceptDelay, 0, 60, 0, fixes);
             ScoreboardHoldTime = Clamp(nameof(ScoreboardHoldTime), ScoreboardHoldTime, 0, 120, 10, fixes);
             VideoDelay = Clamp(nameof(VideoDelay), VideoDelay, 0, 600, 30, fixes);
 

@@ -36,7 +36,7 @@ public class CloudPublisher : IDisposable
     /// Grows by 1.5x per failed flush, up to MaxRetryDelayMs, and resets to BaseRetryDelayMs after
     /// a full flush.
     /// </summary>
-    private int _currentRetryDelayMs = 10_000;
+    private int _currentRetryDelayMs = BaseRetryDelayMs;
 
     private const int BaseRetryDelayMs = 10_000;
     private const int MaxRetryDelayMs = 300_000;
