@@ -232,10 +232,10 @@ public partial class SerialPortService : ITimingTransport, IDisposable
             // passes straight through.
             var isUnchecked = (packet.Length == 3 && packet[0] == 0xf4 && packet[1] is (byte)'6' or (byte)'C' or (byte)'P' or (byte)'V' or (byte)'Z')
                            || (packet.Length == 3 && (packet[0] & 0xC0) == 0x40 && (packet[1] & 0xC0) == 0x40); // LaneReading: two framed bytes, no CRC
-            var isLowercaseF4OrF5 = packet[0] == 0xf4 || packet[0] == 0xf5;
+            var isF4OrF5Frame = packet[0] == 0xf4 || packet[0] == 0xf5;
             // Only frames starting 0xf4 or 0xf5 that are outside the unchecked set are
             // CRC-checked; everything else is delivered as is.
-            if (isUnchecked || !isLowercaseF4OrF5 || Helpers.EncodingHelper.CheckCrc(packet))
+            if (isUnchecked || !isF4OrF5Frame || Helpers.EncodingHelper.CheckCrc(packet))
             {
                 DataReceived?.Invoke(packet);
             }
