@@ -78,6 +78,13 @@ public class DataTests
         Assert.True(db.RestoreFromBackup(backup!));
         Assert.Equal(new[] { "Before" }, db.GetEvents().Select(e => e.Name));
         Assert.False(db.RestoreFromBackup(Path.Combine(t.Folder, "missing.db")));
+
+        // The oldest of a full pool of backups is still there when the pre-restore backup prunes.
+        string oldest = Path.Combine(Path.GetDirectoryName(backup)!, "racd_20000101_000000_old.db");
+        for (int i = 0; i < 10; i++) File.Copy(backup!, oldest.Replace("000000", $"00000{i}"));
+        db.CreateEvent("Later", "", DateTime.Today);
+        Assert.True(db.RestoreFromBackup(oldest));
+        Assert.Equal(new[] { "Before" }, db.GetEvents().Select(e => e.Name));
     }
 
     [Fact]

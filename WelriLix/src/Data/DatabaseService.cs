@@ -287,8 +287,9 @@ namespace WelriLix.Data
         /// <c>"startup"</c>. Characters other than letters, digits, dashes and
         /// underscores are replaced.
         /// </param>
+        /// <param name="keepPath">A backup that pruning leaves in place, such as the one being restored.</param>
         /// <returns>The backup's full path on success, or null.</returns>
-        public string? CreateBackup(string reason)
+        public string? CreateBackup(string reason, string? keepPath = null)
         {
             if (!File.Exists(_dbPath))
             {
@@ -341,7 +342,7 @@ namespace WelriLix.Data
 
                 // Pruning runs only after a successful copy, so a failed backup never deletes
                 // older ones. The new file counts toward the ten kept.
-                PruneOldBackups();
+                PruneOldBackups(keepPath);
                 AppLogger.Info("Database", $"Backup created ({reason}): {backupPath}");
                 return backupPath;
             }
@@ -374,8 +375,8 @@ namespace WelriLix.Data
             try
             {
                 // The return value is ignored, so a failed pre-restore backup does not stop the
-                // restore.
-                CreateBackup("pre-restore");
+                // restore. Its prune leaves the chosen backup in place, even when it is the oldest.
+                CreateBackup("pre-restore", Path.GetFullPath(backupPath));
                 // The live context's connection is the destination, so the restored pages land in
                 // racd.db through the same handle EF uses.
                 var destConn = (SqliteConnection)GetContext().Database.GetDbConnection();
@@ -534,14 +535,15 @@ namespace WelriLix.Data
         /// <c>backups/</c> folder doesn't grow forever. Operates on file names, which
         /// sort lexicographically as timestamps thanks to <c>yyyyMMdd_HHmmss</c>.
         /// </summary>
-        private void PruneOldBackups()
+        private void PruneOldBackups(string? keepPath = null)
         {
             try
             {
                 if (!Directory.Exists(_backupDir)) return;
                 // Startup, pre-restore and any other backups share one pool of ten. Other files in
-                // the folder are ignored.
+                // the folder are ignored, and so is keepPath, the backup a restore reads from.
                 var files = Directory.EnumerateFiles(_backupDir, CurrentBackupPrefix + "*.db")
+                    .Where(f => !string.Equals(Path.GetFullPath(f), keepPath, StringComparison.OrdinalIgnoreCase))
                     .OrderByDescending(f => Path.GetFileName(f), StringComparer.Ordinal)
                     .ToList();
 

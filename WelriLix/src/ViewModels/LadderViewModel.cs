@@ -383,13 +383,18 @@ namespace WelriLix.ViewModels
 
         private void OnRemoveBracket()
         {
-            if (SelectedBracketIndex < 0 || SelectedBracketIndex >= Brackets.Count) return;
-            Brackets.RemoveAt(SelectedBracketIndex);
+            int removed = SelectedBracketIndex;
+            if (removed < 0 || removed >= Brackets.Count) return;
+            Brackets.RemoveAt(removed);
             // The remaining brackets are renumbered, which replaces any label that came from a
             // saved bracket.
             for (int i = 0; i < Brackets.Count; i++)
                 Brackets[i].Label = $"Bracket {i + 1}";
-            SelectedBracketIndex = Brackets.Count > 0 ? Math.Min(SelectedBracketIndex, Brackets.Count - 1) : -1;
+            // Set through the field and switched by hand: the index may not change (the first of
+            // two removed), and the view must still leave the removed bracket's slots.
+            _selectedBracketIndex = Brackets.Count > 0 ? Math.Min(removed, Brackets.Count - 1) : -1;
+            OnPropertyChanged(nameof(SelectedBracketIndex));
+            SwitchToBracket(_selectedBracketIndex);
             LoadAvailableDrivers();
             StatusMessage = $"Bracket removed. {Brackets.Count} remaining.";
         }

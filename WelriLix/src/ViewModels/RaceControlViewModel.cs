@@ -1018,16 +1018,17 @@ public class RaceControlViewModel : ViewModelBase
 
 		if (_transport.Open(endpoint))
 		{
+			// Race control uses the settings-chosen generation; version query confirms it. Set
+			// before IsConnected, whose connect edge builds the class settings with it.
+			_protocol = ProtocolFromUserSetting();
+			OnPropertyChanged(nameof(Protocol));
+			OnPropertyChanged(nameof(Is2750));
 			IsConnected = true;
 			StatusMessage = $"Connected to {endpoint}";
 			// Remember a changed serial port in the configuration.
 			if (cfgTransport == "Serial" && _config != null && _config.DataCommPort != endpoint)
 				_config.DataCommPort = endpoint;
 
-			// Race control uses the settings-chosen generation; version query confirms it
-			_protocol = ProtocolFromUserSetting();
-			OnPropertyChanged(nameof(Protocol));
-			OnPropertyChanged(nameof(Is2750));
 			// Blanked so the recovery timer and the startup check treat the console as unanswered
 			// until a new version response arrives.
 			ChipRevision = string.Empty;

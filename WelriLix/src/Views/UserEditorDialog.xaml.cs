@@ -101,11 +101,26 @@ public partial class UserEditorDialog : Window
         }
         else
         {
+            // The password checks come before any save, so a refused edit leaves the user as it
+            // was. A blank password keeps the current one; the force-change flag is written only
+            // through ResetUserPassword.
+            if (!string.IsNullOrEmpty(password))
+            {
+                if (password.Length < MinPasswordLength)
+                {
+                    ErrorText.Text = $"Password must be at least {MinPasswordLength} characters.";
+                    return;
+                }
+            }
+            else if (mustChange != _existing.MustChangePassword)
+            {
+                // The force-change flag is only saved together with a new password.
+                ErrorText.Text = "To change the 'force change' flag, also set a new password.";
+                return;
+            }
+
             try
             {
-                // The profile fields are saved before the password checks, so a too-short new
-                // password leaves display name, role and active state already updated while the
-                // dialog stays open.
                 _db.UpdateUser(_existing.Id, displayName, role.Id, isActive);
             }
             catch (InvalidOperationException ex)
@@ -115,23 +130,8 @@ public partial class UserEditorDialog : Window
                 return;
             }
 
-            // A blank password keeps the current one; the force-change flag is written only
-            // through ResetUserPassword.
             if (!string.IsNullOrEmpty(password))
-            {
-                if (password.Length < MinPasswordLength)
-                {
-                    ErrorText.Text = $"Password must be at least {MinPasswordLength} characters.";
-                    return;
-                }
                 _db.ResetUserPassword(_existing.Id, password, mustChange);
-            }
-            else if (mustChange != _existing.MustChangePassword)
-            {
-                // The force-change flag is only saved together with a new password.
-                ErrorText.Text = "To change the 'force change' flag, also set a new password.";
-                return;
-            }
         }
 
         // This is reached only when every step succeeded, and setting DialogResult closes the
