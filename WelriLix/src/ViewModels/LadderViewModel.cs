@@ -395,7 +395,6 @@ namespace WelriLix.ViewModels
             _selectedBracketIndex = Brackets.Count > 0 ? Math.Min(removed, Brackets.Count - 1) : -1;
             OnPropertyChanged(nameof(SelectedBracketIndex));
             SwitchToBracket(_selectedBracketIndex);
-            LoadAvailableDrivers();
             StatusMessage = $"Bracket removed. {Brackets.Count} remaining.";
         }
 
